@@ -1,0 +1,83 @@
+using System;
+using System.Security.Principal;
+using System.Management;
+using System.IO;
+
+using System.Security.Cryptography;
+
+using Microsoft.Win32;
+namespace NordaTor.Utilities
+{
+    public class DBFolderManager
+    {
+        private const string CLIENT_DATA_NAME = "client.db";
+        private const string SERVER_DATA_NAME = "server.db";
+
+        public static void DeleteFile(string path)
+        {
+            try
+            {
+                if (File.Exists(path) == true)
+                    File.Delete(path);
+            }
+            catch
+            {
+                //leave this here, parameters passed into this are not always valid.
+            }
+        }
+
+        public static void Rename(string oldPath, string newPath)
+        {
+            try
+            {
+                File.Move(oldPath, newPath);
+            }
+            catch
+            {
+                //leave this here, parameters passed into this are not always valid.
+            }
+        }
+
+    public static bool CreateDirectory(string path)
+        {
+            bool retval = false;
+            try
+            {
+                if (!Directory.Exists(path))
+                {
+                    Directory.CreateDirectory(path);
+                }
+
+                retval = true;
+            }
+            catch
+            {
+                //leave this here, parameters passed into this are not always valid.
+            }
+            return retval;
+        }
+
+        public static string GetCloudLocation()
+        {
+            string systemDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            systemDataPath = System.IO.Path.Combine(systemDataPath, "AlnoRex\\cloud");
+
+            try
+            {
+                DBFolderManager.CreateDirectory(systemDataPath);
+            }
+            catch { }
+            return systemDataPath;
+        }
+
+    public static string GetClientDBPath()
+        {
+            return System.IO.Path.Combine(GetCloudLocation(), CLIENT_DATA_NAME);
+        }
+
+        public static string GetServerDBPath()
+        {
+            return System.IO.Path.Combine(GetCloudLocation(), SERVER_DATA_NAME);
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Xml.Serialization;
+
+namespace QuadeDex.Data
+{
+    [XmlRoot("Build", IsNullable = true)]
+    public class BuildData
+    {
+        public string Version
+        {
+            get;
+            set;
+        }
+        public string Path
+        {
+            get;
+            set;
+        }
+        public int Mode{
+            get;
+            set;
+        }
+        public BuildData()
+        {
+        }
+    }
+}
