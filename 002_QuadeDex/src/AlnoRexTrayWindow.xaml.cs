@@ -21,7 +21,7 @@ using System.Net.Sockets;
 using AlnoRexCloud;
 using ConfigData;
 using Logger;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Text;
 using AlnoRexCloud.Data;
 using AlnoRexCloud.Utilities;

@@ -2,6 +2,7 @@ using System;
 using System.Security.Principal;
 using System.Management;
 using System.IO;
+using System.Text;
 
 using System.Security.Cryptography;
 
@@ -78,6 +79,43 @@ namespace NordaTor.Utilities
         public static string GetServerDBPath()
         {
             return System.IO.Path.Combine(GetCloudLocation(), SERVER_DATA_NAME);
+        }
+
+        // The spool folder of a card's uploads.
+        public static string GetIncomingFolder(string macAddress)
+        {
+            return GetDataFolder("incoming", macAddress);
+        }
+
+        // Where a received tar is unpacked before delivery.
+        public static string GetDeliverFolder(string macAddress)
+        {
+            return GetDataFolder("deliver", macAddress);
+        }
+
+        private static string GetDataFolder(string name, string macAddress)
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlnoRex", name, macAddress);
+            CreateDirectory(path);
+            return path;
+        }
+
+        // The path itself when it is free, else "name (n).ext" beside it with the first free n.
+        public static string GetUniqueFileName(string path)
+        {
+            string uniquePath = path;
+            for (int i = 1; File.Exists(uniquePath) || Directory.Exists(uniquePath); i++)
+            {
+                uniquePath = Path.Combine(Path.GetDirectoryName(path), string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(path), i, Path.GetExtension(path)));
+            }
+            return uniquePath;
+        }
+
+        public static string GetDefaultVideoFolder()
+        {
+            StringBuilder path = new StringBuilder(260);
+            QuadeDex.Utilities.Utility.SHGetSpecialFolderPath(IntPtr.Zero, path, QuadeDex.Utilities.Utility.CSIDL_MYVIDEO, false);
+            return path.ToString();
         }
     }
 }

@@ -33,6 +33,27 @@ namespace QuadeDex.Core
 
 		public void HandlePendingCard()
 		{
+			foreach (AlnoRexCardUpload upload in AlnoRexCardUploadManager.Instance.PendingList)
+			{
+				try
+				{
+					string media = System.IO.Path.Combine(NordaTor.Utilities.DBFolderManager.GetDeliverFolder(upload.MacAddress), upload.FileName);
+					if (mCardMediaRecipientDelegate == null || !System.IO.File.Exists(media))
+						continue;
+					string deliveredPath = mCardMediaRecipientDelegate.CardDeliveredMedia(media, upload.SpoolFileName, upload.MacAddress, upload.Flags, upload.DateTime);
+					if (deliveredPath.Length > 0)
+					{
+						upload.FilePath = deliveredPath;
+						upload.Flags |= 12;
+						AlnoRexCardUploadManager.Instance.UpdateWithCardUpload(upload);
+					}
+					mCardMediaRecipientDelegate.CardFinishedTransfer(upload, deliveredPath.Length > 0);
+				}
+				catch (Exception e)
+				{
+					LogHelper.Instance.LogError("HandlePendingCard " + upload.FileName + ": " + e.ToString());
+				}
+			}
 		}
 
 		public CardMediaRecipientDelegate CardMediaRecipientDelegate

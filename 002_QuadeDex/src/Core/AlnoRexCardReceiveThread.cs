@@ -21,7 +21,7 @@ using Logger;
 using System;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;	
-using QuadeDex.Resources;
+using NordaTor.Utilities;
 namespace QuadeDex.Core
 {
 	public class AlnoRexCardReceiveThread
@@ -415,7 +415,7 @@ namespace QuadeDex.Core
 						mInFlags = mAlnoRexCardTransferTag.InFlags;
 						mInFileName = mAlnoRexCardTransferTag.InFileName;
 						mMACAddress = mAlnoRexCardTransferTag.MACAddress;
-						mCardUpload = AlnoRexCardUploadManager.Instance.CardUploadBySignature(mInFileSignature);
+						mCardUpload = AlnoRexCardUploadManager.Instance.CardUploadBySignature(signature);
 					}
 					catch (Exception exception)
 					{
@@ -971,7 +971,7 @@ namespace QuadeDex.Core
 				else
 				{
 					mCustomMD5.MD5Init();
-					mSpoolFileName = Path.Combine(FolderManager.GetIncomingFolder(mMACAddress), mInFileSignature);
+					mSpoolFileName = Path.Combine(DBFolderManager.GetIncomingFolder(mMACAddress), mInFileSignature);
 					mCardUpload = AlnoRexCardUploadManager.Instance.CardUploadBySignature(mInFileSignature);
 					if (mCardUpload != null)
 					{
@@ -1032,7 +1032,7 @@ namespace QuadeDex.Core
 						var mediaType = AlnoRexCloud.Utilities.Utility.GetMediaType(mInFileName);
 						mCardUpload = AlnoRexCardUploadManager.Instance.AddCardUpload(mInFileSignature, mMACAddress, mFileSize, mInFileName, 0, 0, mSpoolFileName, (int)mediaType);
 						mSpoolFileOffset = 0;
-						FolderManager.DeleteFile(mSpoolFileName);
+						DBFolderManager.DeleteFile(mSpoolFileName);
 						try
 						{
 							LogHelper.Instance.LogDebug("Create SpoolFile  = " + mSpoolFileName);
@@ -1120,7 +1120,7 @@ namespace QuadeDex.Core
 					if (!mInIntegrityDigest.Equals(expectedIntegrityDigest))
 					{
 						LogHelper.Instance.LogError("Received spool file failed integrity check2");
-						FolderManager.DeleteFile(mSpoolFileName);
+						DBFolderManager.DeleteFile(mSpoolFileName);
 					}
 					else 
 					{
@@ -1240,7 +1240,7 @@ namespace QuadeDex.Core
 		private string UntarSpoolFileToDirectory(string spoolFileName, string fileName, string macAddress)
 		{
 			string deliverPathname = string.Empty;
-			deliverPathname = Path.Combine(FolderManager.GetDeliverFolder(macAddress), fileName);
+			deliverPathname = Path.Combine(DBFolderManager.GetDeliverFolder(macAddress), fileName);
 			try
 			{
 				using (FileStream spoolFileStream = File.OpenRead(spoolFileName))

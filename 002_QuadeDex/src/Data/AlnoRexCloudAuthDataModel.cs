@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace QuadeDex.Data
+namespace AlnoRexCloud.Data
 {
     [DataContract]
 	public class AuthorizationData

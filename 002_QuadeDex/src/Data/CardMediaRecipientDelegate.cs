@@ -7,7 +7,7 @@ using QuadeDex.Utilities;
 using QuadeDex.ViewModel;
 using Logger;
 using ConfigData;
-using QuadeDex.FlashAirWifi;
+using NordaTor.Utilities;
 
 namespace QuadeDex.Data
 {
@@ -163,7 +163,7 @@ namespace QuadeDex.Data
                 }
 
                 FileInfo fileInfo = new FileInfo(cardDeliveredMedia);
-                if (!FolderManager.CreateDirectory(folderPath))
+                if (!DBFolderManager.CreateDirectory(folderPath))
                 {
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -176,7 +176,7 @@ namespace QuadeDex.Data
                 EventHandlerHelper.Instance.FireRecentFolderChenangedEvent(folderPath, mediaType);
 
                 string uniqueName = System.IO.Path.Combine(folderPath, fileInfo.Name);
-                uniqueName = FolderManager.GetUniqueFileName(uniqueName);
+                uniqueName = DBFolderManager.GetUniqueFileName(uniqueName);
 
                 File.Move(cardDeliveredMedia, uniqueName);
 
@@ -203,8 +203,8 @@ namespace QuadeDex.Data
 
         public void DeleteFile(string name)
         {
-            FolderManager.DeleteFile(name);
-            FolderManager.DeleteFile(name + "temp");
+            DBFolderManager.DeleteFile(name);
+            DBFolderManager.DeleteFile(name + "temp");
         }
     }
 }

@@ -5,6 +5,7 @@ using Logger;
 using ConfigData;
 using QuadeDex.Utilities;
 using QuadeDex.ViewModel;
+using NordaTor.Utilities;
 
 namespace QuadeDex.Data
 {
@@ -47,11 +48,11 @@ namespace QuadeDex.Data
                 }
 
                 FileInfo fileInfo = new FileInfo(cardDeliveredMedia);
-                if (!FolderManager.CreateDirectory(folderPath))
+                if (!DBFolderManager.CreateDirectory(folderPath))
                 {
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        DestinationOfflinePrompt.ShowPrompt();
+                        QuadeDex.Presenter.DestinationOfflinePrompt.ShowPrompt();
                     }));
 
                     return filepath;
@@ -60,11 +61,11 @@ namespace QuadeDex.Data
                 EventHandlerHelper.Instance.FireRecentFolderChenangedEvent(folderPath, mediaType);
 
                 string uniqueName = System.IO.Path.Combine(folderPath, fileInfo.Name);
-                uniqueName = FolderManager.GetUniqueFileName(uniqueName);
+                uniqueName = DBFolderManager.GetUniqueFileName(uniqueName);
 
                 File.Move(cardDeliveredMedia, uniqueName);
 
-                FolderManager.DeleteFile(spoolFilePath + "temp");
+                DBFolderManager.DeleteFile(spoolFilePath + "temp");
 
                 filepath = uniqueName;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using Logger;
-using QuadeDex.FlashAirWifi;
 using ConfigData;
 using QuadeDex.CameraWifi;
 using QuadeDex.Presenter;
@@ -34,7 +33,7 @@ namespace QuadeDex.Data
                 mRAWMedia = camera.MediaTypes[2];
             }
 
-            if (mCamera.BrandType == (int)WifiCameraBrand.Sony)
+            if (mCamera.BrandType == (int)ConfigData.BrandType.Sony)
             {
                 IsVideoTransfer = false;
             }

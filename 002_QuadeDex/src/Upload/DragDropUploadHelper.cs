@@ -10,6 +10,7 @@ using QuadeDex.Utilities;
 using AlnoRexCloud.WebRequest;
 using AlnoRexCloud.Utilities;
 using Logger;
+using NordaTor.Utilities;
 
 namespace QuadeDex.Upload
 {
@@ -74,7 +75,7 @@ namespace QuadeDex.Upload
                             UploadImpl();
                             break;
                         default:
-                            if (!Utility.CheckNetworkConnecting())
+                            if (!AlnoRexCloud.Utilities.Utility.CheckNetworkConnecting())
                             {
                                 QuadeDex.Utilities.AlnoRexTransferManager.Instance.CheckNetworkStatus();
                             }
@@ -170,7 +171,7 @@ namespace QuadeDex.Upload
         {
             try
             {
-                using (StreamWriter sw = new StreamWriter(System.IO.Path.Combine(ConfigData.CloudFolderManager.GetCloudLocation(), DRAGDROP_FILE)))
+                using (StreamWriter sw = new StreamWriter(System.IO.Path.Combine(DBFolderManager.GetCloudLocation(), DRAGDROP_FILE)))
                 {
                     foreach(DragDropUploadItem item in UploadManager.Instance.DragDropUploadItems)
                     {
@@ -191,7 +192,7 @@ namespace QuadeDex.Upload
         {
             try
             {
-                string savePath = System.IO.Path.Combine(ConfigData.CloudFolderManager.GetCloudLocation(), DRAGDROP_FILE);
+                string savePath = System.IO.Path.Combine(DBFolderManager.GetCloudLocation(), DRAGDROP_FILE);
                 if (!File.Exists(savePath))
                 {
                     return;
@@ -205,7 +206,7 @@ namespace QuadeDex.Upload
                         UploadManager.Instance.DragDropUploadItems.Add(new DragDropUploadItem(str));
                     }
                 }
-                FolderManager.DeleteFile(savePath);
+                DBFolderManager.DeleteFile(savePath);
                 LogHelper.Instance.LogInfo("Load Dragdrop file list");
             }
             catch (Exception e)

@@ -14,6 +14,7 @@ using System.Windows.Data;
 using AlnoRexCloud.Utilities;
 using NordaTor;
 using ConfigData;
+using NordaTor.Utilities;
 
 namespace QuadeDex.Utilities
 {
@@ -302,7 +303,7 @@ namespace QuadeDex.Utilities
             try
             {
                 //Delete the server side database file.
-                FolderManager.DeleteFile(CloudFolderManager.GetServerDBPath());
+                DBFolderManager.DeleteFile(DBFolderManager.GetServerDBPath());
                 Drop_UploadFileDb();
                 Create_UploadFileDb();
             }
@@ -317,7 +318,7 @@ namespace QuadeDex.Utilities
                 using (var connection = connectionfactory.CreateConnection())
                 {
                     // set the connection string
-                    var connectionString = string.Format("Data Source={0}; Pooling=false; FailIfMissing=false;", CloudFolderManager.GetClientDBPath());
+                    var connectionString = string.Format("Data Source={0}; Pooling=false; FailIfMissing=false;", DBFolderManager.GetClientDBPath());
                     connection.ConnectionString = connectionString;
 
                     // open the connection
@@ -352,7 +353,7 @@ namespace QuadeDex.Utilities
                 using (var connection = connectionfactory.CreateConnection())
                 {
                     // set the connection string
-                    var connectionString = string.Format("Data Source={0}; Pooling=false; FailIfMissing=false;", CloudFolderManager.GetClientDBPath());
+                    var connectionString = string.Format("Data Source={0}; Pooling=false; FailIfMissing=false;", DBFolderManager.GetClientDBPath());
                     connection.ConnectionString = connectionString;
 
                     // open the connection

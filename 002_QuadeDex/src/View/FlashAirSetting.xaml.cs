@@ -7,6 +7,7 @@ using ConfigData;
 using QuadeDex.Utilities;
 using QuadeDex.ViewModel;
 using QuadeDex.Flash_Air;
+using NordaTor.Utilities;
 
 namespace QuadeDex.View
 {
@@ -14,7 +15,7 @@ namespace QuadeDex.View
     {
         string mDefaultPhotoFolder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures), "AlnoRex " + StringResource.GetString("Photos_String"));
         string mDefaultRAWFolder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures), "AlnoRex " + StringResource.GetString("RAW"));
-        string mDefaultVideoFolder               = FolderManager.GetDefaultVideoFolder();
+        string mDefaultVideoFolder               = DBFolderManager.GetDefaultVideoFolder();
         FlashAirViewModel mFlashAirViewModel = new FlashAirViewModel();
 
         public event EventHandler AddingFlashAirModeChanged;
@@ -67,17 +68,17 @@ namespace QuadeDex.View
 
             Media photoMedia = new Media()
             {
-                Type = "1",
+                Type = "2",
                 Folder = mDefaultPhotoFolder
             };
             Media videoMedia = new Media()
             {
-                Type = "2",
+                Type = "3",
                 Folder = mDefaultVideoFolder
             };
             Media rawMedia = new Media()
             {
-                Type = "3",
+                Type = "1",
                 Folder = mDefaultRAWFolder
             };
             sdInfo.MediaTypes.Add(photoMedia);

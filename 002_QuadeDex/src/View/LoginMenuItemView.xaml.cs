@@ -17,6 +17,7 @@ using QuadeDex.Utilities;
 using QuadeDex.SignUp;
 using AlnoRexCloud.Setting;
 using System.Threading;
+using NordaTor.Utilities;
 
 namespace QuadeDex.View
 {
@@ -33,7 +34,7 @@ namespace QuadeDex.View
 
         string mDefaultRAWFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "AlnoRex " + StringResource.GetString("RAW"));
 
-        string mDefaultVideoFolder = FolderManager.GetDefaultVideoFolder();
+        string mDefaultVideoFolder = DBFolderManager.GetDefaultVideoFolder();
 
         LoginCommand mLoginCommand;
 
@@ -288,7 +289,7 @@ namespace QuadeDex.View
         /// <param name="e">RoutedEventArgs</param>
         private void Logout_Click(object sender, RoutedEventArgs e)
         {
-            Utility.SwitchUser();
+            QuadeDex.Utilities.Utility.SwitchUser();
             mCloudTrayViewModel.Logout();
         }
 
@@ -363,7 +364,7 @@ namespace QuadeDex.View
         /// <param name="e">RequestNavigateEventArgs</param>
         private void Hyperlink_RequestRenew(object sender, RequestNavigateEventArgs e)
         {
-            var window = new ExpanderOptionsWindow(1);
+            var window = new ExpanderOptionsWindow(ExpanderOptionsWindow.ExpanderType.ACCOUNT);
             AdvancedWindowHelper.Instance.CurrentWindow = window;
             window.ShowDialog();
         }

@@ -11,6 +11,7 @@ using QuadeDex.Data;
 using System.IO;
 using ConfigData;
 using ConfigData.Utility;
+using NordaTor.Utilities;
 
 namespace QuadeDex.View
 {
@@ -25,7 +26,7 @@ namespace QuadeDex.View
         private string mDefaultRAWFolder = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
             "AlnoRex " + StringResource.GetString("RAW"));
-        private string mDefaultVideoFolder = (string)FolderManager.GetDefaultVideoFolder();
+        private string mDefaultVideoFolder = (string)DBFolderManager.GetDefaultVideoFolder();
         private WifiCameraViewModel mWifiCameraViewModel = new WifiCameraViewModel();
         
 

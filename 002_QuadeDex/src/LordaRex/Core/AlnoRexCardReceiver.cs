@@ -17,6 +17,7 @@ using AlnoRexCloud.Utilities;
 using QuadeDex.Data;
 using QuadeDex.Utilities;
 using Logger;
+using NordaTor.Utilities;
 
 namespace LordaRex.Core
 {
@@ -823,9 +824,9 @@ namespace LordaRex.Core
                 else
                 {
                     // PhotoLocation will be determine by FileSiganture
-                    mSpoolFileName = Path.Combine(FolderManager.GetIncomingFolder(mMACAddress), mInFileSignature);
+                    mSpoolFileName = Path.Combine(DBFolderManager.GetIncomingFolder(mMACAddress), mInFileSignature);
 
-                    FolderManager.DeleteFile(mSpoolFileName);
+                    DBFolderManager.DeleteFile(mSpoolFileName);
 
                     mSpoolFileOffset	= 0;
                     mCardUpload = AlnoRexCardUploadManager.Instance.CardUploadBySignature(mInFileSignature);
@@ -839,7 +840,7 @@ namespace LordaRex.Core
 
                         //Reset back to the beginning
                         mSpoolFileOffset = 0;
-                        FolderManager.DeleteFile(mSpoolFileName);
+                        DBFolderManager.DeleteFile(mSpoolFileName);
 
                         // Unmark any flags that are already marked in the database
                         // This fixes a rare bug where some files were not kept locally when using Organize-Online
@@ -852,7 +853,7 @@ namespace LordaRex.Core
                         MediaType mt = AlnoRexCloud.Utilities.Utility.GetMediaType(mInFileName);
                         mCardUpload = AlnoRexCardUploadManager.Instance.AddCardUpload(mInFileSignature, mMACAddress, mFileSize, mInFileName, 0, 0, mSpoolFileName, (int)mt);
                         mSpoolFileOffset = 0;
-                        FolderManager.DeleteFile(mSpoolFileName);
+                        DBFolderManager.DeleteFile(mSpoolFileName);
                         try{
                             Logger.LogHelper.Instance.LogDebug("Create SpoolFile  = " + mSpoolFileName);
                         }catch { }
@@ -980,7 +981,7 @@ namespace LordaRex.Core
             }
 
             FileInfo fi = new FileInfo(unTarFileName);
-            FolderManager.CreateDirectory(savePath);
+            DBFolderManager.CreateDirectory(savePath);
 
             string fileName = Path.Combine(savePath, fi.Name);
 
@@ -1005,8 +1006,8 @@ namespace LordaRex.Core
         {
             if (bSuccess)
             {
-                FolderManager.DeleteFile(mSpoolFileName);
-                FolderManager.DeleteFile(mSpoolFileName + "temp");
+                DBFolderManager.DeleteFile(mSpoolFileName);
+                DBFolderManager.DeleteFile(mSpoolFileName + "temp");
             }
         }
 #endregion
@@ -1041,7 +1042,7 @@ namespace LordaRex.Core
         private string UntarSpoolFileToDirectory(string spoolFileName, string fileName, string macAddress)
         {
             string unTarFileName = string.Empty;
-            unTarFileName = Path.Combine(FolderManager.GetDeliverFolder(macAddress), fileName);
+            unTarFileName = Path.Combine(DBFolderManager.GetDeliverFolder(macAddress), fileName);
 
             try
             {

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using QuadeDex.Command;
-using QuadeDex.Command.Commands;
+using static QuadeDex.Command.Commands;
 using QuadeDex.LordaRex.ViewModel;
 using QuadeDex.Utilities;
 

@@ -26,6 +26,9 @@ namespace QuadeDex.LordaRex.View
 
         private void PreviewPageView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            mPreviewPageViewModel = DataContext as PreviewPageViewModel;
+            if (mPreviewPageViewModel != null)
+                mPreviewPageViewModel.PreviewImageUpdateEvent += viewModel_PreviewImageUpdateEvent;
         }
 
         public Image PreviewImage

@@ -1,13 +1,11 @@
 using System.Text;
 using QuadeDex.Command;
 using System.Windows;
-using QuadeDex.Command.Activation;
 using QuadeDex.WizardPage;
 using System.Windows.Forms;
 using QuadeDex.LordaRex.View;
 using AlnoRexCloud.Data;
 using AlnoRexCloud.Command;
-using AlnoRexCloud.Error;
 using QuadeDex.Utilities;
 using System.Windows.Threading;
 

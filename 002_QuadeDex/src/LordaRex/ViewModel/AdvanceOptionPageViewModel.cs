@@ -1,7 +1,6 @@
 using System.Text;
 using QuadeDex.Command;
 using System.Windows;
-using QuadeDex.Command.Activation;
 using QuadeDex.WizardPage;
 using System.Windows.Forms;
 

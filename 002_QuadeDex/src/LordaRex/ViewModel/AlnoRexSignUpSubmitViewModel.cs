@@ -14,6 +14,7 @@ using System.Net;
 using AlnoRexCloud.Data;
 using AlnoRexCloud.Utilities;
 using ConfigData.Command;
+using NordaTor.Utilities;
 
 namespace QuadeDex.LordaRex.ViewModel
 {
@@ -33,7 +34,7 @@ namespace QuadeDex.LordaRex.ViewModel
         private LoginCommand mLoginCommand = new LoginCommand();
 
         private string mDefaultPhotoFolder = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures), "AlnoRex " + StringResource.GetString("Photos_String"));
-        private string mDefaultVideoFolder = FolderManager.GetDefaultVideoFolder();
+        private string mDefaultVideoFolder = DBFolderManager.GetDefaultVideoFolder();
 
         public AlnoRexSignUpSubmitViewModel()
         {
@@ -49,7 +50,7 @@ namespace QuadeDex.LordaRex.ViewModel
         {
             UserPasswordHelper.Instance.SavePassword(this.CurrentUserMail, this.CurrentUserPassword);
 
-            UserInfoData userInfo = WebRequest.JSON.parse<UserInfoData>(result);
+            UserInfoData userInfo = JSON.parse<UserInfoData>(result);
 
             UserPasswordHelper.Instance.SaveUserInfo(userInfo);
             UserPasswordHelper.Instance.SaveAuthorization(CloudDataManager.Instance.AuthorizationData);
@@ -250,7 +251,7 @@ namespace QuadeDex.LordaRex.ViewModel
                     this.IsPasswordError = true;
                 }
                 else
-                    if (!Utility.CheckEmail(CurrentUserMail))
+                    if (!QuadeDex.Utilities.Utility.CheckEmail(CurrentUserMail))
                     {
                         this.ErrorPrompt = StringResource.GetString("Error_SignUp_Failed3");
                         this.IsEmailError = true;

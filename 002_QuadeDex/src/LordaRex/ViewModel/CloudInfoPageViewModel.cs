@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using QuadeDex.Command;
 using System.Windows;
-using QuadeDex.Command.Activation;
 using QuadeDex.WizardPage;
 using System.Windows.Forms;
 using AlnoRexCloud.Data;

@@ -47,7 +47,7 @@ namespace QuadeDex.LordaRex.ViewModel
         {
             UserPasswordHelper.Instance.SavePassword(this.CurrentUserMail, this.CurrentUserPassword);
 
-            UserInfoData userInfo = WebRequest.JSON.parse<UserInfoData>(result);
+            UserInfoData userInfo = JSON.parse<UserInfoData>(result);
 
             UserPasswordHelper.Instance.SaveUserInfo(userInfo);
             UserPasswordHelper.Instance.SaveAuthorization(CloudDataManager.Instance.AuthorizationData);

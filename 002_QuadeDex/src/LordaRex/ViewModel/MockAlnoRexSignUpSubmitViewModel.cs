@@ -1,6 +1,5 @@
 using QuadeDex.Command;
 using System.Windows;
-using QuadeDex.Command.Activation;
 using QuadeDex.WizardPage;
 using System.Windows.Forms;
 using QuadeDex.LordaRex.View;

@@ -1,0 +1,10 @@
+namespace AlnoRexCloud.Data
+{
+    public enum CloudAccountStatus
+    {
+        CONNECTION_NOT_SET,
+        Connecting,
+        Login_Info_Error,
+        Login_Success
+    }
+}

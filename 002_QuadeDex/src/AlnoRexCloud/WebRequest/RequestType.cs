@@ -1,0 +1,8 @@
+namespace AlnoRexCloud.WebRequest
+{
+    public enum RequestType
+    {
+        Get,
+        Post
+    }
+}

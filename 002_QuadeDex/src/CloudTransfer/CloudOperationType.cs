@@ -1,0 +1,8 @@
+namespace QuadeDex.CloudTransfer
+{
+    public enum CloudOperationType
+    {
+        Upload,
+        Download
+    }
+}

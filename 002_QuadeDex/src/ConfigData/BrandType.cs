@@ -1,0 +1,8 @@
+namespace ConfigData
+{
+    public enum BrandType
+    {
+        Sony = 0,
+        GoPro = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace ConfigData
+{
+    public enum DateFolderSetting
+    {
+        NoFolder = 0,
+        YearMonthDay = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace ConfigData
+{
+    public enum GoProCameraType
+    {
+        Hero_Internal = 0
+    }
+}

@@ -1,0 +1,11 @@
+namespace Logger
+{
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Info,
+        Warn,
+        Error
+    }
+}
