@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Threading;
 
 // The program's singletons share the settings, the databases and the spool folders, so the tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -48,7 +47,8 @@ namespace QuadeDex.Tests
         }
 
         /// <summary>
-        /// Starts a stand-in (its dll is copied beside the tests) on a free loopback port and waits until it answers.
+        /// Starts a stand-in (its dll is copied beside the tests) on a free loopback port and waits for the line it
+        /// prints once it listens.
         /// </summary>
         public static Process StartStandIn(string dllName, out int port, params string[] args)
         {
@@ -62,22 +62,12 @@ namespace QuadeDex.Tests
             }
             info.RedirectStandardOutput = true;
             Process process = Process.Start(info);
-            for (int i = 0; i < 100; i++)
+            if (!process.StandardOutput.ReadLineAsync().Wait(20000))
             {
-                try
-                {
-                    using (TcpClient client = new TcpClient("127.0.0.1", port))
-                    {
-                        return process;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
+                process.Kill();
+                throw new InvalidOperationException(dllName + " did not start");
             }
-            process.Kill();
-            throw new InvalidOperationException(dllName + " did not start");
+            return process;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
+using QuadeDex.Activation;
 
 namespace QuadeDex.Command
 {
@@ -22,15 +23,15 @@ namespace QuadeDex.Command
         public static readonly RoutedUICommand NotNowCommand = new RoutedUICommand("Not Now", "NotNow", typeof(Commands));
         public static readonly RoutedUICommand LaunchOptionCommand = new RoutedUICommand("Options", "LaunchOption", typeof(Commands));
 
-        // The pages execute these without a target, so they start at the keyboard focus. When that is the window
-        // itself, they are handed on to the window's content, where the wizard binds them.
+        // The pages execute these without a target, so they start at the keyboard focus. When that is the wizard's
+        // window itself, they are handed on to the window's content, where the wizard binds them.
         static Commands()
         {
             foreach (RoutedUICommand command in new RoutedUICommand[] { HideBottomBarCommand, ShowBottomBarCommand, SwitchCloudInfoCommand,
                 SwitchLoginCommand, SwitchSignUpCommand, SwitchStartActivationCommand, SwitchActivationCommand, ExitCommand,
                 MobiProSettingCommand, NextPageCommand, ConfigAdvanceCommand, NotNowCommand, LaunchOptionCommand })
             {
-                CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(command, ForwardToContent));
+                CommandManager.RegisterClassCommandBinding(typeof(LordaRexMainWindow), new CommandBinding(command, ForwardToContent));
             }
         }
 

@@ -61,9 +61,10 @@ namespace QuadeDex.Data
 
         public event EventHandler MobiCardStatusChanged;
 
+        // a FlashAir card is read whole at each visit: when its connection ends, so does its transfer
         public void StartLastphotoDetectTimer()
         {
-            // a FlashAir card is read folder by folder: there is no last photo of a roll to wait for
+            MobiCardStatus &= ~MobiCardStatus.Transferring;
         }
 
         public void AddToFlashAirs()

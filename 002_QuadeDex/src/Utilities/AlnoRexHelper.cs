@@ -50,14 +50,22 @@ namespace QuadeDex.Utilities
             return data;
         }
 
-        // Puts the card the wizard activated (the one SettingDataManager holds) into the settings, in place of an
-        // earlier activation of the same card, and saves them.
+        // Puts the card the wizard activated (the one SettingDataManager holds) into the settings and the registry,
+        // in place of an earlier activation of the same card, and saves the settings.
         public static Card SaveActivatedCard(ConfigDataHelper configDataHelper)
         {
             Card card = SettingDataManager.Instance.Card;
+            foreach (MobiCardData data in ConfigDataManager.Instance.MobiCardList)
+            {
+                if (data.MacAddress == card.MacAddress)
+                {
+                    ConfigDataManager.Instance.DeactivateMobiCard(data);
+                }
+            }
             configDataHelper.ConfigData.Cards.RemoveAll(item => item.MacAddress == card.MacAddress);
             configDataHelper.ConfigData.Cards.Add(card);
             configDataHelper.SaveConfigData();
+            ConfigDataManager.Instance.ActivateMobiCard(new MobiCardData(card));
             return card;
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using QuadeDex.ViewModel;
 using QuadeDex.Upload;
@@ -36,6 +37,8 @@ namespace QuadeDex.View
 
             mWiFiCameraSetting.Attach(mOptionsViewModel);
             mFlashAirSetting.Attach(mOptionsViewModel);
+            // the upload thread changes the list: let the view follow it from there
+            BindingOperations.EnableCollectionSynchronization(UploadManager.Instance.DragDropUploadItems, UploadManager.Instance.DragDropUploadItems);
             mDragDropItems.ItemsSource = UploadManager.Instance.DragDropUploadItems;
             mDragDropUploadThumbHelper.Start();
             mTransferState.Text = AlnoRexTransferManager.Instance.IsTransferring ? (AlnoRexTransferManager.Instance.IsPaused ? "Transfers are paused." : "Transferring...") : "No transfer is running.";

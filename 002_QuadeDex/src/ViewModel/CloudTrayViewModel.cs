@@ -60,7 +60,30 @@ namespace QuadeDex.ViewModel
         public CloudAccountStatus CloudAccountStatus
         {
             get { return mCloudAccountStatus; }
-            set { mCloudAccountStatus = value; OnPropertyChanged("CloudAccountStatus"); }
+            set
+            {
+                mCloudAccountStatus = value;
+                OnPropertyChanged("CloudAccountStatus");
+                OnPropertyChanged("IsConnecting");
+                OnPropertyChanged("IsLoggedIn");
+                OnPropertyChanged("IsLoggedOut");
+            }
+        }
+
+        // The panel's states, for its Visibility bindings.
+        public bool IsConnecting
+        {
+            get { return mCloudAccountStatus == CloudAccountStatus.Connecting; }
+        }
+
+        public bool IsLoggedIn
+        {
+            get { return mCloudAccountStatus == CloudAccountStatus.Login_Success; }
+        }
+
+        public bool IsLoggedOut
+        {
+            get { return !IsConnecting && !IsLoggedIn; }
         }
 
         // The end of the account's paid subscription.

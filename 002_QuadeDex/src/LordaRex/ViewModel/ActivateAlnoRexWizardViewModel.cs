@@ -188,17 +188,8 @@ namespace QuadeDex.LordaRex.ViewModel
         // The activated card goes into the settings and the registry, so the tray and its receiver know it.
         private void Complete()
         {
-            string macAddress = SettingDataManager.Instance.MACAddress;
-            foreach (MobiCardData data in ConfigDataManager.Instance.MobiCardList)
-            {
-                if (data.MacAddress == macAddress)
-                {
-                    ConfigDataManager.Instance.DeactivateMobiCard(data);
-                }
-            }
             Card card = AlnoRexHelper.SaveActivatedCard(ConfigDataHelper.Instance);
-            ConfigDataManager.Instance.ActivateMobiCard(new MobiCardData(card));
-            LogHelper.Instance.LogInfo("Activated card " + macAddress);
+            LogHelper.Instance.LogInfo("Activated card " + card.MacAddress);
             mIsCompleted = true;
             FireRequestClose();
         }
