@@ -177,7 +177,8 @@ namespace QuadeDex.Utilities
                 return;
             }
             Process.Start(mInstallerPath);
-            Application.Current.Shutdown();
+            // after the window that launched it has closed
+            Application.Current.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
         }
 
         public void Cancel()
