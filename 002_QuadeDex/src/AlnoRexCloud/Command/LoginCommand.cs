@@ -26,15 +26,16 @@ namespace AlnoRexCloud.Command
         public event ResponseErrorDelegate OnResponseErrorDelegate;
         public event ResponseCancelDelegate OnResponseCancelDelegate;
 
+        // A button asks before its CommandParameter is bound, so only a running log-in disables it.
         public bool CanExecute(object parameter)
         {
-            return mLogin == null && parameter is ICloudLogin;
+            return mLogin == null;
         }
 
         // Logs in off the calling thread; the delegates run on the caller's synchronization context.
         public void Execute(object parameter)
         {
-            if (!CanExecute(parameter))
+            if (!CanExecute(parameter) || !(parameter is ICloudLogin))
             {
                 return;
             }

@@ -169,7 +169,9 @@ namespace QuadeDex.LordaRex.ViewModel
         public void LaunchConfigAdvanceOptions()
         {
             Complete();
-            new ExpanderOptionsWindow().Show();
+            ExpanderOptionsWindow window = new ExpanderOptionsWindow();
+            AdvancedWindowHelper.Instance.CurrentWindow = window;
+            window.ShowDialog();
         }
 
         #endregion
