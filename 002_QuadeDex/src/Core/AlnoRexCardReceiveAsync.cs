@@ -40,7 +40,7 @@ namespace QuadeDex.Core
 					string media = System.IO.Path.Combine(NordaTor.Utilities.DBFolderManager.GetDeliverFolder(upload.MacAddress), upload.FileName);
 					if (mCardMediaRecipientDelegate == null || !System.IO.File.Exists(media))
 						continue;
-					string deliveredPath = mCardMediaRecipientDelegate.CardDeliveredMedia(media, upload.SpoolFileName, upload.MacAddress, upload.Flags, upload.DateTime);
+					string deliveredPath = mCardMediaRecipientDelegate.CardDeliveredMedia(media, upload.SpoolFileName, upload.MacAddress, upload.Flags, upload.DateTime ?? PendingMediaDateTime(media));
 					if (deliveredPath.Length > 0)
 					{
 						upload.FilePath = deliveredPath;
@@ -54,6 +54,24 @@ namespace QuadeDex.Core
 					LogHelper.Instance.LogError("HandlePendingCard " + upload.FileName + ": " + e.ToString());
 				}
 			}
+		}
+
+		// The date of an upload is saved only once it is delivered: a pending photo is filed by its EXIF date, as the
+		// first try would have done (null, the spool file's date, for anything else).
+		private static string PendingMediaDateTime(string media)
+		{
+			try
+			{
+				DateTime taken;
+				AlnoRexCloud.Utilities.ExifData exif = AlnoRexCloud.Utilities.ExifDataHelper.ReadExifData(media, false);
+				if (exif != null && DateTime.TryParseExact(exif.DateTimeTag, "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out taken))
+					return taken.ToString("yyyy-MM-dd HH:mm:ss");
+			}
+			catch (Exception e)
+			{
+				LogHelper.Instance.LogWarn("No EXIF date in " + media + ": " + e.Message);
+			}
+			return null;
 		}
 
 		public CardMediaRecipientDelegate CardMediaRecipientDelegate

@@ -66,6 +66,11 @@ namespace QuadeDex.Utilities
                     bool connected = currentSsid != null && card.SSIDName == currentSsid;
                     bool available = connected || inRange.Contains(card.SSIDName);
                     SetConnected(card, connected);
+                    if (connected && ConfigDataManager.Instance.CurrentMobiCardData != card)
+                    {
+                        // the adapter is on this card's network (joined by the wizard or by Windows): the receiver serves it
+                        ConfigDataManager.Instance.CurrentMobiCardData = card;
+                    }
                     card.MobiCardStatus = available ? (card.MobiCardStatus & ~MobiCardStatus.UnAvailable) | MobiCardStatus.Available
                                                     : (card.MobiCardStatus & ~MobiCardStatus.Available) | MobiCardStatus.UnAvailable;
                     if (available && !wasAvailable && card.IsAutoConnect && autoConnectCard == null)

@@ -11,7 +11,8 @@ namespace QuadeDex.Utilities
 {
     public class AsyncTcpServer
     {
-        private const int BUFFER_SIZE = 65536;
+        // below the receivers' 32 KiB limit for the HTTP headers they collect from the first reads
+        private const int BUFFER_SIZE = 8192;
 
         private readonly TcpListener mListener;
         private readonly HashSet<TcpClient> mClients = new HashSet<TcpClient>();
