@@ -109,6 +109,12 @@ namespace QuadeDex.Core
                     receive(address);
                 }
             }
+            catch (SaveProfileException ex)
+            {
+                // the network was never joined: the computer stays on its own
+                joined = false;
+                LogHelper.Instance.LogError(string.Format("Joining {0} failed: {1}", ssid, ex.Message));
+            }
             catch (Exception ex)
             {
                 LogHelper.Instance.LogError(string.Format("Receiving from {0} failed: {1}", ssid, ex));

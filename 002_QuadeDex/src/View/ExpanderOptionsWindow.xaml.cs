@@ -85,12 +85,21 @@ namespace QuadeDex.View
             {
                 return;
             }
+            // a transfer that runs takes the new files in its count; otherwise one starts
+            bool bTransferring = UploadManager.Instance.DragDropUploadItems.Count > 0;
             foreach (string file in files)
             {
                 UploadManager.Instance.DragDropUploadItems.Add(new DragDropUploadItem(file));
             }
             mDragDropUploadThumbHelper.Start();
-            DragDropUploadHelper.Instance.StartDragDropTransfer();
+            if (bTransferring)
+            {
+                DragDropUploadHelper.Instance.Reset();
+            }
+            else
+            {
+                DragDropUploadHelper.Instance.StartDragDropTransfer();
+            }
         }
 
         private void DeleteItem_Click(object sender, RoutedEventArgs e)

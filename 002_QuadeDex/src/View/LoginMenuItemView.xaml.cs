@@ -248,6 +248,8 @@ namespace QuadeDex.View
             mCloudTrayViewModel.Start();
 
             DragDropUploadHelper.Instance.Init();
+            if (UploadManager.Instance.DragDropUploadItems.Count > 0)
+                DragDropUploadHelper.Instance.StartDragDropTransfer();
         }
 
         /// <summary>

@@ -38,11 +38,18 @@ namespace QuadeDex.ViewModel
                 mSelectedNetworkItem = value;
                 OnPropertyChanged("SelectedNetworkItem");
                 OnPropertyChanged("IsWifiProtected");
+                OnPropertyChanged("IsNetworkSelected");
                 if (SelectedNetworkChanged != null)
                 {
                     SelectedNetworkChanged(this, EventArgs.Empty);
                 }
             }
+        }
+
+        // the OK button adds the selected network: it waits for one
+        public bool IsNetworkSelected
+        {
+            get { return mSelectedNetworkItem != null; }
         }
 
         public bool IsWifiProtected
