@@ -17,6 +17,7 @@ namespace QuadeDex.View
             mMobiCardData = mobiCardData;
             mMobiCardName = mobiCardData.DisplayName;
             mMobiCardData.MobiCardStatusChanged += new EventHandler(mMobiCardData_MobiCardStatusChanged);
+            mMobiCardData.UploadProgressChanged += delegate { OnPropertyChanged("UploadProgress"); };
             MobiCardStatus = mobiCardData.MobiCardStatus;
         }
 
@@ -54,6 +55,7 @@ namespace QuadeDex.View
                 }
                 ResetTransfer();
                 OnPropertyChanged("MobiCardStatus");
+                OnPropertyChanged("IsTransferring");
                 OnPropertyChanged("ActionButtonContent");
             }
         }
@@ -66,6 +68,16 @@ namespace QuadeDex.View
                 mMobiCardDesc = value;
                 OnPropertyChanged("MobiCardDesc");
             }
+        }
+
+        public bool IsTransferring
+        {
+            get { return (MobiCardStatus & MobiCardStatus.Transferring) != 0; }
+        }
+
+        public int UploadProgress
+        {
+            get { return mMobiCardData.UploadProgress; }
         }
 
         public string ActionButtonContent
