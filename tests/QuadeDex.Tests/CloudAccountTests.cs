@@ -9,6 +9,7 @@ using AlnoRexCloud.Data;
 using AlnoRexCloud.WebRequest;
 using ConfigData;
 using ConfigData.Command;
+using QuadeDex.FileUpload.NetworkSpecific;
 using QuadeDex.Utilities;
 using Xunit;
 
@@ -192,7 +193,7 @@ namespace QuadeDex.Tests
         }
 
         // J16 start-up and J6: the saved account restores CloudDataManager after a restart; logging out or
-        // another user changes that.
+        // another user changes that, and another user does not inherit the cloud records.
         [Fact]
         public void SavedAccountLogsInAgainAfterRestart()
         {
@@ -215,8 +216,12 @@ namespace QuadeDex.Tests
             Assert.False(restarted.bSwitchUser);
             Assert.True(RefreshTokenHelper.Instance.CheckToken());
 
-            restarted.SavePassword("other@example.com", "secret9");
-            Assert.True(restarted.bSwitchUser);
+            FileUploadHelper records = new FileUploadHelper();
+            records.Record(new UploadResponseData { id = "7" }, "/a.jpg");
+            restarted.SavePassword(login.CurrentUserMail, login.CurrentUserPassword);
+            Assert.True(records.IsRecorded(7));
+            restarted.SavePassword("other@example.com", "secret9");   // another account's log-in resets the records
+            Assert.False(records.IsRecorded(7));
             restarted.SaveAuthorization(null);   // log out
             Assert.False(new UserPasswordHelper(file).CheckUserLogin());
         }

@@ -103,15 +103,38 @@ namespace QuadeDex.Tests
             return Path.Combine(mFolder, name);
         }
 
-        // Logs in through the program's own command, with the tray panel's view model.
-        private void LogIn()
+        // Logs in through the program's own command, with the tray panel's view model; the first time signs up.
+        private void LogIn(bool signUp = true)
         {
-            mClient.PostAsync("/api/users", new FormUrlEncodedContent(new Dictionary<string, string> { { "name", "t" }, { "email", "t@example.com" }, { "password", "secret1" } }))
-                .Result.EnsureSuccessStatusCode();
+            if (signUp)
+            {
+                mClient.PostAsync("/api/users", new FormUrlEncodedContent(new Dictionary<string, string> { { "name", "t" }, { "email", "t@example.com" }, { "password", "secret1" } }))
+                    .Result.EnsureSuccessStatusCode();
+            }
             CloudTrayViewModel login = new CloudTrayViewModel { CurrentUserMail = "t@example.com", CurrentUserPassword = "secret1" };
             new LoginCommand().Execute(login);
             WaitFor(() => login.CloudAccountStatus != CloudAccountStatus.Connecting);
             Assert.Equal(CloudAccountStatus.Login_Success, login.CloudAccountStatus);
+        }
+
+        // A file a card sent: its card_uploads record, with the file's path once it was delivered.
+        private void Receive(string path, bool delivered)
+        {
+            mSignatures.Add(Guid.NewGuid().ToString("N"));
+            AlnoRexCardUpload upload = AlnoRexCardUploadManager.Instance.AddCardUpload(mSignatures.Last(), "0011223344ff", 1, Path.GetFileName(path), 0, 0, "spool", 0);
+            if (delivered)
+            {
+                upload.FilePath = path;
+                upload.Flags |= 12;
+                AlnoRexCardUploadManager.Instance.UpdateWithCardUpload(upload);
+            }
+        }
+
+        private CloudUserInfo UseDownloadFolders()
+        {
+            CloudUserInfo folders = new CloudUserInfo { PhotoDownloadFolder = Path.Combine(mFolder, "photos"), VideoDownloadFolder = Path.Combine(mFolder, "videos"), RAWDownloadFolder = Path.Combine(mFolder, "raw") };
+            ConfigDataHelper.Instance.ConfigData.CloudUserInfo = folders;
+            return folders;
         }
 
         private HttpResponseMessage Send(HttpMethod method, string path, byte[] content = null)
@@ -165,14 +188,7 @@ namespace QuadeDex.Tests
             List<string> delivered = new List<string> { NewFile("a.jpg", 100000), NewFile("b.mp4", 200000) };
             foreach (string path in delivered.Append(NewFile("c.jpg", 1000)))
             {
-                mSignatures.Add(Guid.NewGuid().ToString("N"));
-                AlnoRexCardUpload upload = AlnoRexCardUploadManager.Instance.AddCardUpload(mSignatures.Last(), "0011223344ff", 1, Path.GetFileName(path), 0, 0, "spool", 0);
-                if (delivered.Contains(path))
-                {
-                    upload.FilePath = path;
-                    upload.Flags |= 12;
-                    AlnoRexCardUploadManager.Instance.UpdateWithCardUpload(upload);
-                }
+                Receive(path, delivered.Contains(path));
             }
 
             RunOperation(CloudOperationType.Upload);
@@ -191,8 +207,7 @@ namespace QuadeDex.Tests
             // J17: the media not on this machine come down by type, beside (not over) a file of the same name, once;
             // an expired token is renewed on the way.
             LogIn();
-            CloudUserInfo folders = new CloudUserInfo { PhotoDownloadFolder = Path.Combine(mFolder, "photos"), VideoDownloadFolder = Path.Combine(mFolder, "videos"), RAWDownloadFolder = Path.Combine(mFolder, "raw") };
-            ConfigDataHelper.Instance.ConfigData.CloudUserInfo = folders;
+            CloudUserInfo folders = UseDownloadFolders();
             Dictionary<string, byte[]> sent = new Dictionary<string, byte[]>();
             foreach (string name in new[] { "p.jpg", "v.mp4", "r.dng", "here.jpg" })
             {
@@ -215,6 +230,33 @@ namespace QuadeDex.Tests
             Assert.Equal(sent["r.dng"], File.ReadAllBytes(Path.Combine(folders.RAWDownloadFolder, "r.dng")));
             RunOperation(CloudOperationType.Download);
             Assert.Equal(4 + 4, Directory.GetFiles(mFolder, "*", SearchOption.AllDirectories).Length);
+        }
+
+        [Fact]
+        public void SyncAfterALogOutSendsAndFetchesNothingTheAccountHolds()
+        {
+            // J16, J17: the panel's Log out resets the records; at the same account's next log-in the transfers know
+            // its media by their signatures: a delivered file is not sent again, a medium downloaded beside a file of
+            // the same name is not fetched again.
+            LogIn();
+            CloudUserInfo folders = UseDownloadFolders();
+            AlnoRexCardUploadManager.Instance.Init();
+            Receive(NewFile("a.jpg", 100000), true);
+            Send(HttpMethod.Post, "/api/media?name=o.jpg", File.ReadAllBytes(NewFile("o.jpg", 50000)));
+            Directory.CreateDirectory(folders.PhotoDownloadFolder);
+            File.WriteAllText(Path.Combine(folders.PhotoDownloadFolder, "o.jpg"), "mine");
+            RunOperation(CloudOperationType.Upload);
+            RunOperation(CloudOperationType.Download);
+            string[] files = Directory.GetFiles(mFolder, "*", SearchOption.AllDirectories);
+            Assert.Contains(Path.Combine(folders.PhotoDownloadFolder, "o (1).jpg"), files);
+
+            QuadeDex.Utilities.Utility.SwitchUser();
+            LogIn(false);
+            RunOperation(CloudOperationType.Upload);
+            RunOperation(CloudOperationType.Download);
+            Assert.Equal(new[] { "o.jpg", "a.jpg" }, ListMedia().Select(m => m.Name));
+            Assert.Equal(files, Directory.GetFiles(mFolder, "*", SearchOption.AllDirectories));
+            Assert.Equal(2, Query("SELECT server_id, signature FROM upload_files WHERE path LIKE @p", mFolder + "%").Count);
         }
 
         [Fact]

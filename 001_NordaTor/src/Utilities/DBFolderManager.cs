@@ -100,11 +100,12 @@ namespace NordaTor.Utilities
             return path;
         }
 
-        // The path itself when it is free, else "name (n).ext" beside it with the first free n.
-        public static string GetUniqueFileName(string path)
+        // The path itself when it is free, else "name (n).ext" beside it with the first free n; a file that isSame
+        // accepts is taken as it is.
+        public static string GetUniqueFileName(string path, Func<string, bool> isSame = null)
         {
             string uniquePath = path;
-            for (int i = 1; File.Exists(uniquePath) || Directory.Exists(uniquePath); i++)
+            for (int i = 1; Directory.Exists(uniquePath) || File.Exists(uniquePath) && (isSame == null || !isSame(uniquePath)); i++)
             {
                 uniquePath = Path.Combine(Path.GetDirectoryName(path), string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(path), i, Path.GetExtension(path)));
             }

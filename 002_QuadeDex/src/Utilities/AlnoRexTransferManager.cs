@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using AlnoRexCloud.Data;
@@ -20,7 +21,8 @@ namespace QuadeDex.Utilities
 {
     // The cloud transfers of the logged-in account, run one at a time off the UI thread. Upload sends the photos and
     // videos the cards delivered that are not in the cloud yet; Download puts the account's media that are not on
-    // this machine into the CloudUserInfo download folders. Both go by the client database's upload_files table.
+    // this machine into the CloudUserInfo download folders. Both go by the client database's upload_files table,
+    // and record a file the account already holds (the same SHA-1 signature) instead of sending or fetching it.
     public sealed class AlnoRexTransferManager
     {
         private static readonly AlnoRexTransferManager mInstance = new AlnoRexTransferManager();
@@ -184,7 +186,16 @@ namespace QuadeDex.Utilities
         private void Upload()
         {
             AlnoRexCardUploadManager.Instance.Init();
-            foreach (string signature in mFileUploadHelper.GetUnrecordedDeliveries())
+            List<string> deliveries = mFileUploadHelper.GetUnrecordedDeliveries();
+            // a file the account holds already (its records were reset at a log-out) is recorded, not sent again
+            List<UploadResponseData> media = deliveries.Count > 0 ? ListMedia() : null;
+            if (media == null) // nothing to send, or no answer
+            {
+                return;
+            }
+            Dictionary<string, UploadResponseData> held = new Dictionary<string, UploadResponseData>(StringComparer.OrdinalIgnoreCase);
+            media.ForEach(medium => held[medium.signature] = medium);
+            foreach (string signature in deliveries)
             {
                 AlnoRexCardUpload cardUpload = AlnoRexCardUploadManager.Instance.CardUploadBySignature(signature);
                 if (bPaused || bStopped)
@@ -195,24 +206,33 @@ namespace QuadeDex.Utilities
                 {
                     continue;
                 }
+                UploadResponseData heldMedium;
                 byte[] answer = null;
-                if (Send(() => answer = mUploader.Upload(cardUpload.FilePath)))
+                if (held.TryGetValue(GetSignature(cardUpload.FilePath), out heldMedium))
+                {
+                    mFileUploadHelper.Record(heldMedium, cardUpload.FilePath);
+                }
+                else if (Send(() => answer = mUploader.Upload(cardUpload.FilePath)))
                 {
                     mFileUploadHelper.UploadComplete(answer, cardUpload.FilePath);
-                    cardUpload.Flags |= AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ONLINE;
-                    AlnoRexCardUploadManager.Instance.UpdateWithCardUpload(cardUpload);
                 }
+                else
+                {
+                    continue;
+                }
+                cardUpload.Flags |= AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ONLINE;
+                AlnoRexCardUploadManager.Instance.UpdateWithCardUpload(cardUpload);
             }
         }
 
         private void Download()
         {
-            MemoryStream list = new MemoryStream();
-            if (!Send(() => Get("/api/media", list)))
+            List<UploadResponseData> list = ListMedia();
+            if (list == null)
             {
                 return;
             }
-            foreach (UploadResponseData media in JSON.parse<List<UploadResponseData>>(Encoding.UTF8.GetString(list.ToArray())))
+            foreach (UploadResponseData media in list)
             {
                 if (bPaused || bStopped)
                 {
@@ -224,7 +244,14 @@ namespace QuadeDex.Utilities
                 }
                 string folder = GetDownloadFolder(media.name);
                 DBFolderManager.CreateDirectory(folder);
-                string path = DBFolderManager.GetUniqueFileName(Path.Combine(folder, Path.GetFileName(media.name)));
+                // an earlier download of the medium (under its name or a numbered one) is recorded, not fetched again
+                string path = DBFolderManager.GetUniqueFileName(Path.Combine(folder, Path.GetFileName(media.name)),
+                    file => string.Equals(GetSignature(file), media.signature, StringComparison.OrdinalIgnoreCase));
+                if (File.Exists(path))
+                {
+                    mFileUploadHelper.Record(media, path);
+                    continue;
+                }
                 string temp = path + ".download";
                 if (Send(() => { using (FileStream file = File.Create(temp)) { Get(media.media, file); } }))
                 {
@@ -232,6 +259,23 @@ namespace QuadeDex.Utilities
                     mFileUploadHelper.Record(media, path);
                 }
                 DBFolderManager.DeleteFile(temp);
+            }
+        }
+
+        // The account's media, or null when the service did not answer.
+        private List<UploadResponseData> ListMedia()
+        {
+            MemoryStream list = new MemoryStream();
+            return Send(() => Get("/api/media", list)) ? JSON.parse<List<UploadResponseData>>(Encoding.UTF8.GetString(list.ToArray())) : null;
+        }
+
+        // The cloud's signature of a file: the SHA-1 of its bytes.
+        private static string GetSignature(string path)
+        {
+            using (SHA1 sha1 = SHA1.Create())
+            using (FileStream file = File.OpenRead(path))
+            {
+                return BitConverter.ToString(sha1.ComputeHash(file)).Replace("-", string.Empty);
             }
         }
 

@@ -40,7 +40,7 @@ namespace QuadeDex.Utilities
             mFile = file;
         }
 
-        // True when the account that logs in is not the one whose cloud data is on this machine.
+        // True when the account handed over on the command line is not the one whose cloud data is on this machine.
         public bool bSwitchUser { get; private set; }
 
         public string UserMail
@@ -59,17 +59,22 @@ namespace QuadeDex.Utilities
             mPreLogin = preLogin;
         }
 
+        // Called when the account logged in. Another account than the last one must not inherit its cloud records:
+        // the local databases are reset now, as the start does for an account handed over on the command line.
         public void SavePassword(string userMail, string password)
         {
+            bool switchUser;
             lock (mLocker)
             {
-                if (!string.IsNullOrEmpty(Account.mail) && !string.Equals(Account.mail, userMail, StringComparison.OrdinalIgnoreCase))
-                {
-                    bSwitchUser = true;
-                }
+                switchUser = !string.IsNullOrEmpty(Account.mail) && !string.Equals(Account.mail, userMail, StringComparison.OrdinalIgnoreCase);
                 Account.mail = userMail;
                 Account.password = Protect(password);
                 Save();
+            }
+            if (switchUser)
+            {
+                LogHelper.Instance.LogInfo("Switch User");
+                Utility.SwitchUser();
             }
         }
 
