@@ -68,14 +68,13 @@ namespace QuadeDex.Core
                 }
                 camera.MacAddress = BitConverter.ToString(mac, 0, length);
             }
-            HashSet<string> received = LoadReceived(camera.MacAddress);
             if (camera.BrandType == (int)BrandType.GoPro)
             {
-                ReceiveGoPro(camera, received);
+                ReceiveGoPro(camera, LoadReceived(camera.MacAddress));
             }
             else
             {
-                ReceiveSdk(camera, received, address.UnicastAddresses.First(item => item.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString());
+                ReceiveSdk(camera, address.UnicastAddresses.First(item => item.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString());
             }
         }
 
@@ -101,8 +100,9 @@ namespace QuadeDex.Core
 
         // The SDK's session: Init, Start, SSDPScan from the adapter's address (finds the camera), Transfer (opens the
         // camera's transfer session), GetFileList and DownloadFileEntry, then Stop and Dispose.
-        private void ReceiveSdk(WifiCamera camera, HashSet<string> received, string localAddress)
+        public void ReceiveSdk(WifiCamera camera, string localAddress)
         {
+            HashSet<string> received = LoadReceived(camera.MacAddress);
             if (!WifiCameraWrapper.Init(CameraType.Sony))
             {
                 return;
