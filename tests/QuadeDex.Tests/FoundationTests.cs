@@ -82,7 +82,11 @@ namespace QuadeDex.Tests
             manager.Init();
             try
             {
-                manager.AddCardUpload(signature, "0018561234ab", 4096, "IMG_0002.JPG", 0, 0, "/spool/" + signature, (int)MediaType.JPG);
+                AlnoRexCardUpload first = manager.AddCardUpload(signature, "0018561234ab", 4096, "IMG_0002.JPG", 0, 0, "/spool/" + signature, (int)MediaType.JPG);
+                // each record keeps its own id, the one the card is told in GetPhotoStatus
+                AlnoRexCardUpload second = manager.AddCardUpload(signature + "2", "0018561234ab", 1, "IMG_0003.JPG", 0, 0, "x", (int)MediaType.JPG);
+                Assert.Equal(Scalar("SELECT id FROM card_uploads WHERE signature = '" + signature + "'"), (long)first.FileID);
+                Assert.NotEqual(first.FileID, second.FileID);
                 AlnoRexCardUpload again = manager.AddCardUpload(signature, "0018561234ab", 1, "other.mov", 0, 0, "x", (int)MediaType.Video);
                 Assert.Equal("IMG_0002.JPG", again.FileName);
                 Assert.Equal(1L, Scalar("SELECT count(*) FROM card_uploads WHERE signature = '" + signature + "'"));
@@ -101,7 +105,7 @@ namespace QuadeDex.Tests
             }
             finally
             {
-                Scalar("DELETE FROM card_uploads WHERE signature = '" + signature + "'");
+                Scalar("DELETE FROM card_uploads WHERE signature IN ('" + signature + "', '" + signature + "2')");
                 manager.LoadPendingList();
             }
         }

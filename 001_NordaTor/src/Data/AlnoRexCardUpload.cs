@@ -16,11 +16,11 @@ namespace NordaTor.Data
         public string SpoolFileName { get; set; }
         public int MediaType { get; set; }
         
-        private static ulong mFileID = 0;
+        private ulong mFileID = 0;
         public ulong FileID 
         { 
-            get { return AlnoRexCardUpload.mFileID;}
-            set { AlnoRexCardUpload.mFileID = value; }
+            get { return this.mFileID;}
+            set { this.mFileID = value; }
         }
 
         public AlnoRexCardUpload()
