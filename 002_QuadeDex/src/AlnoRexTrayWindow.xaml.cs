@@ -320,7 +320,7 @@ namespace QuadeDex
             {
             }
 
-            byte[] readBuffer = ASCIIEncoding.Default.GetBytes(data);
+            byte[] readBuffer = server.Encoding.GetBytes(data);
 
             if (tcpclient != null)
             {

@@ -151,8 +151,8 @@ namespace QuadeDex
             try
             {
                 mMutex.ReleaseMutex();
-                LogHelper.Instance.Close();
                 LogHelper.Instance.LogInfo("QuadeDex Exit");
+                LogHelper.Instance.Close();
             }
             catch
             { 
@@ -206,8 +206,9 @@ namespace QuadeDex
                 process.Start();
                 Application.Current.MainWindow.Close();
             }
-            catch
+            catch (Exception e)
             { 
+                LogHelper.Instance.LogError("LaunchActivation failed: " + e.ToString());
             }            
         }
     }

@@ -159,6 +159,10 @@ namespace QuadeDex.Tests
             Assert.Equal("2024:05:06 07:08:09", ReadExif(Jpeg(false, 0x9003, false)).DateTimeTag);
             Assert.Equal("2001:02:03 04:05:06", ReadExif(Jpeg(true, 0x9004, true)).DateTimeTag);
             Assert.Null(ReadExif(Encoding.ASCII.GetBytes("not a picture")));
+            // the first bytes of a picture, which end before its date: no date, no failure
+            string part = Path.Combine(TestEnvironment.NewFolder(), "part");
+            File.WriteAllBytes(part, Jpeg(false, 0x9003, false).Take(90).ToArray());
+            Assert.Null(ExifDataHelper.ReadExifData(part, true).DateTimeTag);
         }
 
         private static ExifData ReadExif(byte[] data)

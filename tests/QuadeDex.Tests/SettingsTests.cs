@@ -65,7 +65,11 @@ namespace QuadeDex.Tests
 
             // a damaged settings file leaves an empty model, not a failed start
             File.WriteAllText(Directory.GetFiles(folder).Single(), "<Config><Cards><Card");
-            Assert.Empty(new ConfigDataHelper(folder).ConfigData.Cards);
+            ConfigDataHelper damaged = new ConfigDataHelper(folder);
+            Assert.Empty(damaged.ConfigData.Cards);
+            // and the next save does not lose the file it could not read
+            damaged.SaveConfigData();
+            Assert.Equal("<Config><Cards><Card", File.ReadAllText(Path.Combine(folder, "Settings.xml.bak")));
         }
 
         // J5: a "2.0" settings file (Config.xml) of the old version is carried over when no current one exists.

@@ -117,7 +117,11 @@ namespace QuadeDex.Core
 		{
 			try
 			{
-				AlnoRexCardReceiveThread receiveThread = (AlnoRexCardReceiveThread)mReceiveThreadDictionary[tcpClient];
+				AlnoRexCardReceiveThread receiveThread;
+				lock (mReceiveThreadDictionary)
+				{
+					receiveThread = (AlnoRexCardReceiveThread)mReceiveThreadDictionary[tcpClient];
+				}
 				receiveThread.ReceiveHTTPInput(receiveData);
 			}
 			catch (System.Exception e)

@@ -173,13 +173,13 @@ namespace QuadeDex.Core
 			try
 			{
 				var endPoint = mCurrentTcpClient.Client.RemoteEndPoint as IPEndPoint;
-				endPoint.Address.ToString().Contains(address);
+				return endPoint.Address.ToString().Contains(address);
 			}
 			catch (Exception e)
 			{  
 				LogHelper.Instance.LogDebug(e.ToString());
 			}
-			return true;
+			return false;
 		}
 		public void ReceiveHTTPInput(byte[] receiveData)
 		{
@@ -357,8 +357,8 @@ namespace QuadeDex.Core
 							{
 								strReceive = ReceivedSOAPRequest(mCurrentTcpClient);
 								mHttpRequestStatus = HTTPREQUESTSTATUS.HTTP_REQUEST_STATE_IDLE;
+								mHttpInputBuffer.Clear();
 							}
-							mHttpInputBuffer.Clear();
 							bTransferData = false;
 							
 							return strReceive;
@@ -458,10 +458,8 @@ namespace QuadeDex.Core
 				}
 				catch
 				{
-					str =
-						@"<?xml version=""1.0"" encoding=""utf-8""?>" +
-               "\r\n<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:ns1=\"AlnoRex/SOAP/EyeFilm\">\r\n  <SOAP-ENV:Body>\r\n    <ns1:StartSession>\r\n      <macaddress>00185661d299</macaddress>\r\n      <cnonce>b8074116e9248849270b6252aacc0100</cnonce>\r\n      <transfermode>34</transfermode>\r\n      <transfermodetimestamp>1379022660</transfermodetimestamp>\r\n    </ns1:StartSession>\r\n  </SOAP-ENV:Body>\r\n</SOAP-ENV:Envelope>";
-					xmlDocument.LoadXml(str);
+					ResponseFailed(tcpClient, string.Format(SOAP_BODY_FAULT, 2, "Missing or invalid parameters"));
+					return string.Empty;
 				}
 			}
 
@@ -535,6 +533,8 @@ namespace QuadeDex.Core
 		{
 			LogHelper.Instance.LogInfo("ReceivedMarkLastPhotoInRoll");
 			string httpOutputBuffer = string.Empty;
+			httpOutputBuffer += XML_DOC;
+			httpOutputBuffer += SOAP_ENVELOPE_BEGIN;
 			httpOutputBuffer += string.Format(SOAP_BODY_FAULT, 2, "Last Photo");
 			SetHeaderValue("Connection", "Close");
 			httpOutputBuffer += SOAP_ENVELOPE_END;
@@ -727,7 +727,11 @@ namespace QuadeDex.Core
 
 					if (matched)
 					{
-						mMultipartFormFileOffset = rawUploadString.IndexOf("\r\n\r\n",offset) + 4;
+						int endOfPartHeaders = rawUploadString.IndexOf("\r\n\r\n", offset);
+						if (endOfPartHeaders != -1)
+						{
+							mMultipartFormFileOffset = endOfPartHeaders + 4;
+						}
 						LogHelper.Instance.LogDebug("match mMultipartFormFileOffset = " + mMultipartFormFileOffset);
 						break;
 						
@@ -971,7 +975,7 @@ namespace QuadeDex.Core
 				else
 				{
 					mCustomMD5.MD5Init();
-					mSpoolFileName = Path.Combine(DBFolderManager.GetIncomingFolder(mMACAddress), mInFileSignature);
+					mSpoolFileName = Path.Combine(DBFolderManager.GetIncomingFolder(mMACAddress), Path.GetFileName(mInFileSignature));
 					mCardUpload = AlnoRexCardUploadManager.Instance.CardUploadBySignature(mInFileSignature);
 					if (mCardUpload != null)
 					{
@@ -1240,7 +1244,7 @@ namespace QuadeDex.Core
 		private string UntarSpoolFileToDirectory(string spoolFileName, string fileName, string macAddress)
 		{
 			string deliverPathname = string.Empty;
-			deliverPathname = Path.Combine(DBFolderManager.GetDeliverFolder(macAddress), fileName);
+			deliverPathname = Path.Combine(DBFolderManager.GetDeliverFolder(macAddress), Path.GetFileName(fileName));
 			try
 			{
 				using (FileStream spoolFileStream = File.OpenRead(spoolFileName))
@@ -1282,7 +1286,7 @@ namespace QuadeDex.Core
 		{
 			string httpOutputBuffer = string.Empty;
 
-			string connectionHeader = mHttpHeads["Connection"];
+			string connectionHeader = mHttpHeads.ContainsKey("Connection") ? mHttpHeads["Connection"] : null;
 			bool connectionKeepAlive = !(connectionHeader == null || connectionHeader.ToLower().IndexOf("close") != -1);
 
 			if (!connectionKeepAlive)
@@ -1525,6 +1529,8 @@ namespace QuadeDex.Core
 		private void ResponseFailed(TcpClient tcpClient, string reason)
 		{
 			string outputBuffer = string.Empty;
+			outputBuffer += XML_DOC;
+			outputBuffer += SOAP_ENVELOPE_BEGIN;
 			outputBuffer += reason;
 			SetHeaderValue("Connection", "Close");
 			outputBuffer += SOAP_ENVELOPE_END;
@@ -1617,9 +1623,9 @@ namespace QuadeDex.Core
 					{
 						LogHelper.Instance.LogError("DisconnectImpl Disconnect = " + mCurrentTcpClient.Client.RemoteEndPoint.ToString());
 						mCurrentTcpClient.Client.Shutdown(SocketShutdown.Both);
+						mCurrentTcpClient.Client.Disconnect(false);
 					}
 					LogHelper.Instance.LogError("DisconnectImpl Disconnect 1 ");
-					mCurrentTcpClient.Client.Disconnect(false);
 					mCurrentTcpClient.Client.Close();
 					mCurrentTcpClient = null;
 				}

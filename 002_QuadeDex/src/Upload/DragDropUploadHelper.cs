@@ -120,7 +120,10 @@ namespace QuadeDex.Upload
 
         private void Complete()
         {
-            UploadManager.Instance.DragDropUploadItems.Clear();
+            lock (UploadManager.Instance.DragDropUploadItems)
+            {
+                UploadManager.Instance.DragDropUploadItems.Clear();
+            }
             AlnoRexTransferManager.Instance.FireDragdropTransferChangedEvent();
             bCancel = true;
             mDragdropUploadThreadResetEvent.Set();
@@ -230,8 +233,12 @@ namespace QuadeDex.Upload
 
         private void StartThread()
         {
-            mDragdropUploadThread = new Thread(new ThreadStart(ThreadImpl));
-            mDragdropUploadThread.Start();
+            // a thread still waiting on the event takes the new transfer
+            if (mDragdropUploadThread == null || !mDragdropUploadThread.IsAlive)
+            {
+                mDragdropUploadThread = new Thread(new ThreadStart(ThreadImpl));
+                mDragdropUploadThread.Start();
+            }
         }
 
         private void ThreadImpl()

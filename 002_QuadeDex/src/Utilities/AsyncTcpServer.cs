@@ -16,7 +16,8 @@ namespace QuadeDex.Utilities
 
         private readonly TcpListener mListener;
         private readonly HashSet<TcpClient> mClients = new HashSet<TcpClient>();
-        private int mAccepting;
+        // the running accept loop's own token; a loop clears only its own
+        private object mAcceptLoop;
 
         public AsyncTcpServer(IPAddress localAddress, int listenPort)
         {
@@ -41,6 +42,7 @@ namespace QuadeDex.Utilities
         public void Stop()
         {
             mListener.Stop();
+            mAcceptLoop = null;
             TcpClient[] clients;
             lock (mClients)
             {
@@ -56,7 +58,8 @@ namespace QuadeDex.Utilities
         // Accepts clients until the listener is stopped or fails; called again, it starts accepting again.
         public async void AsyncAccept()
         {
-            if (Interlocked.Exchange(ref mAccepting, 1) == 1)
+            object loop = new object();
+            if (Interlocked.CompareExchange(ref mAcceptLoop, loop, null) != null)
                 return;
             try
             {
@@ -85,7 +88,7 @@ namespace QuadeDex.Utilities
             {
                 LogHelper.Instance.LogWarn("AsyncTcpServer stopped accepting: " + e.Message);
             }
-            mAccepting = 0;
+            Interlocked.CompareExchange(ref mAcceptLoop, null, loop);
         }
 
         public void Send(TcpClient client, byte[] datagram)

@@ -91,6 +91,7 @@ namespace QuadeDex.Utilities
 				ShellApi.SHGetDesktopFolder(out desktop);
 
 				IShellFolder shellContainer = (IShellFolder)Marshal.GetTypedObjectForIUnknown(desktop, ShellFunctions.GetShellFolderType());
+				Marshal.Release(desktop);
 				ShellApi.STRRET DisplayName;
 				shellContainer.GetDisplayNameOf(pidl, ShellApi.SHGNO.SHGDN_FORPARSING, out DisplayName);
 
@@ -100,7 +101,7 @@ namespace QuadeDex.Utilities
 
 				string path;
 				// Put the DisplayName into path.
-				ShellApi.StrRetToBSTR(ref DisplayName, mPidl, out path);
+				ShellApi.StrRetToBSTR(ref DisplayName, pidl, out path);
 				m_selectPath = path;
 
 				if (mPidl != IntPtr.Zero)
@@ -110,10 +111,11 @@ namespace QuadeDex.Utilities
 				MakeMalloc.Free(pidl);
 
 				Marshal.ReleaseComObject(shellContainer);
-				Marshal.ReleaseComObject(MakeMalloc);
 
 				retbool = true;
 			}
+			Marshal.ReleaseComObject(MakeMalloc);
+			Marshal.Release(malloc);
 			return retbool;
 		}
 

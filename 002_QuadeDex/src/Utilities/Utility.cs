@@ -157,7 +157,7 @@ namespace QuadeDex.Utilities
             bool bIsRight = false;
             try
             {
-                bIsRight = Regex.Match(email, cRegexContent, RegexOptions.IgnoreCase).Success;
+                bIsRight = Regex.Match(email, "^(?:" + cRegexContent + ")$", RegexOptions.IgnoreCase).Success;
             }
             catch { }
             return bIsRight;
@@ -172,7 +172,7 @@ namespace QuadeDex.Utilities
             bool bIsRight = false;
             try
             {
-                bIsRight = Regex.Match(ipAddress, cIPRegexContext, RegexOptions.IgnoreCase).Success;
+                bIsRight = Regex.Match(ipAddress, "^" + cIPRegexContext + "$", RegexOptions.IgnoreCase).Success;
             }
             catch { }
             return bIsRight;

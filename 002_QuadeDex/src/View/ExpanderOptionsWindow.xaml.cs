@@ -86,10 +86,14 @@ namespace QuadeDex.View
                 return;
             }
             // a transfer that runs takes the new files in its count; otherwise one starts
-            bool bTransferring = UploadManager.Instance.DragDropUploadItems.Count > 0;
-            foreach (string file in files)
+            bool bTransferring;
+            lock (UploadManager.Instance.DragDropUploadItems)
             {
-                UploadManager.Instance.DragDropUploadItems.Add(new DragDropUploadItem(file));
+                bTransferring = UploadManager.Instance.DragDropUploadItems.Count > 0;
+                foreach (string file in files)
+                {
+                    UploadManager.Instance.DragDropUploadItems.Add(new DragDropUploadItem(file));
+                }
             }
             mDragDropUploadThumbHelper.Start();
             if (bTransferring)

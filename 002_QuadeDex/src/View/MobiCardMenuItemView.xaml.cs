@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -38,6 +39,14 @@ namespace QuadeDex.View
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                IEnumerable<MobiCardView> oldRows = mCardItems.ItemsSource as IEnumerable<MobiCardView>;
+                if (oldRows != null)
+                {
+                    foreach (MobiCardView row in oldRows)
+                    {
+                        row.Release();
+                    }
+                }
                 mCardItems.ItemsSource = ConfigDataManager.Instance.MobiCardList.Select(card => new MobiCardView(card)).ToList();
             }));
         }

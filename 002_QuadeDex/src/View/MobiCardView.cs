@@ -17,13 +17,25 @@ namespace QuadeDex.View
             mMobiCardData = mobiCardData;
             mMobiCardName = mobiCardData.DisplayName;
             mMobiCardData.MobiCardStatusChanged += new EventHandler(mMobiCardData_MobiCardStatusChanged);
-            mMobiCardData.UploadProgressChanged += delegate { OnPropertyChanged("UploadProgress"); };
+            mMobiCardData.UploadProgressChanged += new EventHandler(mMobiCardData_UploadProgressChanged);
             MobiCardStatus = mobiCardData.MobiCardStatus;
         }
 
         private void mMobiCardData_MobiCardStatusChanged(object sender, EventArgs e)
         {
             MobiCardStatus = mMobiCardData.MobiCardStatus;
+        }
+
+        private void mMobiCardData_UploadProgressChanged(object sender, EventArgs e)
+        {
+            OnPropertyChanged("UploadProgress");
+        }
+
+        // A row that is replaced stops following its card, which outlives it.
+        public void Release()
+        {
+            mMobiCardData.MobiCardStatusChanged -= new EventHandler(mMobiCardData_MobiCardStatusChanged);
+            mMobiCardData.UploadProgressChanged -= new EventHandler(mMobiCardData_UploadProgressChanged);
         }
 
         public MobiCardData MobiCardData

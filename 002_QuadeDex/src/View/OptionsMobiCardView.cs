@@ -14,6 +14,7 @@ namespace QuadeDex.View
             get { return base.MobiCardStatus; }
             set
             {
+                base.MobiCardStatus = value;
                 if ((this.MobiCardStatus & MobiCardStatus.UnAvailable) != 0)
                 {
                     this.MobiCardDesc = StringResource.GetString("Unavailable_Title");

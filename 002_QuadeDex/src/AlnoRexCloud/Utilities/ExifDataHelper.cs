@@ -52,7 +52,7 @@ namespace AlnoRexCloud.Utilities
             int dateOffset = exifIfd > 0 ? find(exifIfd, TAG_DATE_TIME_ORIGINAL) : -1;
             if (dateOffset < 0)
                 dateOffset = find(ifd0, TAG_DATE_TIME);
-            string dateTime = dateOffset < 0 ? null : Encoding.ASCII.GetString(data, start + dateOffset, 19);
+            string dateTime = dateOffset < 0 || start + dateOffset + 19 > data.Length ? null : Encoding.ASCII.GetString(data, start + dateOffset, 19);
 
             byte[] thumbnail = null;
             int ifd1 = readThumbnail ? u32(ifd0 + 2 + u16(ifd0) * 12) : 0;

@@ -42,6 +42,7 @@ namespace AlnoRexCloud.WebRequest
                 }
                 catch (WebException e) when (GetStatusCode(e) == HttpStatusCode.Unauthorized)
                 {
+                    e.Response.Close();
                     if (!Renew(authorization))
                     {
                         return false;

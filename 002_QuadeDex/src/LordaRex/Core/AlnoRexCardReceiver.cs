@@ -204,6 +204,8 @@ namespace LordaRex.Core
 
         private void ResponseFailed(TcpClient tcpClient, string reason){
 			string soapResponse	    = string.Empty;
+			soapResponse			+= XML_DOC;
+			soapResponse			+= SOAP_ENVELOPE_BEGIN;
 			soapResponse			+= reason;
             SetHeaderValue("Connection", "Close");
 
@@ -262,6 +264,7 @@ namespace LordaRex.Core
                 if ((mHttpInputBuffer.Count + receiveLength) >= 32768)
                 {
                     Logger.LogHelper.Instance.LogInfo("HTTP input buffer overflow before the end of headers");
+                    bTransferData = false;
                     return response;
                 }
                 mHttpInputBuffer.AddRange(receiveData);
@@ -458,9 +461,8 @@ namespace LordaRex.Core
                     xmlDocument.LoadXml(inputXmlString);
                 }
                 catch {
-                    inputXmlString = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:ns1=\"AlnoRex/SOAP/EyeFilm\">\r\n  <SOAP-ENV:Body>\r\n    <ns1:StartSession>\r\n      <macaddress>00185661d299</macaddress>\r\n      <cnonce>b8074116e9248849270b6252aacc0100</cnonce>\r\n      <transfermode>34</transfermode>\r\n      <transfermodetimestamp>1379022660</transfermodetimestamp>\r\n    </ns1:StartSession>\r\n  </SOAP-ENV:Body>\r\n</SOAP-ENV:Envelope>";
-                    xmlDocument.LoadXml(inputXmlString);
-                                    
+                    ResponseFailed(tcpClient, String.Format(SOAP_BODY_FAULT, 2, "Missing or invalid parameters"));
+                    return string.Empty;
                 }
 
             }
@@ -494,6 +496,8 @@ namespace LordaRex.Core
 
             // (MOBI is also returning "500 Missing or invalid parameters". Possibly because the device is unable to handle
             // this message or in LAN_Only mode.)
+            soapResponse += XML_DOC;
+            soapResponse += SOAP_ENVELOPE_BEGIN;
             soapResponse += String.Format(SOAP_BODY_FAULT, 2, "Last Photo");
             SetHeaderValue("Connection", "Close");
 
@@ -594,7 +598,8 @@ namespace LordaRex.Core
         private string ConvertBytesArray2String(ArrayList arrayList)
         {
             byte[] inputBuffer = (byte[])arrayList.ToArray(typeof(byte));
-            string utfString = System.Text.Encoding.Default.GetString(inputBuffer);
+            // one character a byte, so that the offsets found in the string are offsets in the buffer
+            string utfString = System.Text.Encoding.GetEncoding(28591).GetString(inputBuffer);
             return utfString;
         }
         private string ReceivedUploadData(byte[] receiveData, int receiveLength) 
@@ -629,7 +634,11 @@ namespace LordaRex.Core
                      
                     if (bCheck)
                     {
-                        mMultipartFormFileOffset = utfString.IndexOf(EOM + EOM, position) + 4;
+                        int partHeadersEnd = utfString.IndexOf(EOM + EOM, position);
+                        if (partHeadersEnd != -1)
+                        {
+                            mMultipartFormFileOffset = partHeadersEnd + 4;
+                        }
                         break;
                     }
                 }
@@ -816,7 +825,7 @@ namespace LordaRex.Core
                 // convert the credential to encoded character format for later comparison:
                 string credential = DataConvertHelper.Encode(credentialBytes, 16);
 
-                if (!credentialString.Equals(credential))
+                if (!credential.Equals(credentialString))
                 {
                     soapResponse	+= String.Format(SOAP_BODY_FAULT, 5, "Incorrect client credential provided");
                     SetHeaderValue("Connection", "Close");
@@ -824,7 +833,7 @@ namespace LordaRex.Core
                 else
                 {
                     // PhotoLocation will be determine by FileSiganture
-                    mSpoolFileName = Path.Combine(DBFolderManager.GetIncomingFolder(mMACAddress), mInFileSignature);
+                    mSpoolFileName = Path.Combine(DBFolderManager.GetIncomingFolder(mMACAddress), Path.GetFileName(mInFileSignature));
 
                     DBFolderManager.DeleteFile(mSpoolFileName);
 
@@ -1042,7 +1051,7 @@ namespace LordaRex.Core
         private string UntarSpoolFileToDirectory(string spoolFileName, string fileName, string macAddress)
         {
             string unTarFileName = string.Empty;
-            unTarFileName = Path.Combine(DBFolderManager.GetDeliverFolder(macAddress), fileName);
+            unTarFileName = Path.Combine(DBFolderManager.GetDeliverFolder(macAddress), Path.GetFileName(fileName));
 
             try
             {
@@ -1081,7 +1090,7 @@ namespace LordaRex.Core
         private string CreateResponseHeaders(int contentLength, String contentType)
         {
             string response = string.Empty;
-            string connectionSetting = mHttpHeads["Connection"];
+            string connectionSetting = mHttpHeads.ContainsKey("Connection") ? mHttpHeads["Connection"] : null;
             Boolean keepAlive = ((connectionSetting == null || connectionSetting.ToLower().IndexOf("close") != -1))? false:true;
             if (!keepAlive)
             {

@@ -83,6 +83,7 @@ namespace QuadeDex.LordaRex.View
 			btnNext = TreeHelper.FindChild<Button>(Window.GetWindow(this), "btnNext");
 			if (btnNext != null)
 			{
+				btnNext.GotFocus -= new RoutedEventHandler(BtnNext_GotFocus);
 				btnNext.GotFocus += new RoutedEventHandler(BtnNext_GotFocus);
 			}
 			mInputPageViewModel.IsInitial = true;

@@ -8,7 +8,7 @@ namespace QuadeDex.LordaRex.View
 
 		public Object Convert(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
 		{
-			return (value as string).Equals("null") ? Visibility.Collapsed : Visibility.Visible;
+			return (string.IsNullOrEmpty(value as string) || (value as string).Equals("null")) ? Visibility.Collapsed : Visibility.Visible;
 		}
 
 		public Object ConvertBack(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)

@@ -64,6 +64,7 @@ namespace QuadeDex.LordaRex.ViewModel
 
         void mLoginCommand_OnResponseErrorDelegate(HttpStatusCode statusCode)
         {
+            IsProcessing = false;
             this.ErrorPrompt = StringResource.GetString("Login_Error");
         }
 
@@ -90,7 +91,8 @@ namespace QuadeDex.LordaRex.ViewModel
                     IsEmailError = true;
                     break;
                 default:
-                    return;
+                    ErrorPrompt = StringResource.GetString("Error_SignUp_Failed1");
+                    break;
             }
         }
 

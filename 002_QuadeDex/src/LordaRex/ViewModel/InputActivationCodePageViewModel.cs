@@ -17,6 +17,8 @@ namespace QuadeDex.LordaRex.ViewModel
         private string mEmailAddress = string.Empty;
         public static bool IsValidActivationCode { get; set; }
         private Visibility mIsValidCode = Visibility.Collapsed;
+        // polls the card while the page is shown
+        private DispatcherTimer mTimer;
 
         public string Text { get; set; }
 
@@ -70,9 +72,12 @@ namespace QuadeDex.LordaRex.ViewModel
         {
             Commands.ChangeWindowTitleCommand.Execute(StringResource.GetString("Active_AlnoRex_Title"), null);
 
-            DispatcherTimer MyTimer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(2) };
-            MyTimer.Tick += new EventHandler(Timer_Tick);
-            MyTimer.Start();
+            if (mTimer == null)
+            {
+                mTimer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(2) };
+                mTimer.Tick += new EventHandler(Timer_Tick);
+            }
+            mTimer.Start();
 
             GetActivationCode();
         }
@@ -109,10 +114,12 @@ namespace QuadeDex.LordaRex.ViewModel
 
         public override void OnPrev()
         {
+            mTimer.Stop();
         }
 
         public override void OnNext()
         {
+            mTimer.Stop();
         }
 
         public override bool IsNextValid()

@@ -60,8 +60,8 @@ namespace QuadeDex.LordaRex.ViewModel
 
         void mLoginCommand_OnResponseErrorDelegate(HttpStatusCode statusCode)
         {
-            this.isEmailError = true;
-            this.isPasswordError = true;
+            this.IsEmailError = true;
+            this.IsPasswordError = true;
             this.ErrorPrompt = StringResource.GetString("Login_Error");
             this.IsInputValid = false;
             this.IsProcessing = false;

@@ -194,7 +194,16 @@ namespace QuadeDex.LordaRex.ViewModel
                 if (WlanClient.Instance.Connect(ssid, key))
                 {
                     mIsJoined = true;
-                    address = WaitForWirelessAddress();
+                    // Previous was pressed while joining: Stop found no network to leave, so it is left here
+                    if (attempt != mAttempt)
+                    {
+                        mIsJoined = false;
+                        WlanClient.Instance.Disconnect();
+                    }
+                    else
+                    {
+                        address = WaitForWirelessAddress();
+                    }
                 }
             }
             catch (Exception e)
