@@ -83,13 +83,16 @@ namespace ConfigData
             {
                 Logger.LogHelper.Instance.LogError("LoadConfigData error = " + ex.ToString());
                 // the next save writes over the settings file: keep the one that could not be read beside it
-                try
+                if (File.Exists(path))
                 {
-                    File.Copy(path, path + ".bak", true);
-                }
-                catch (Exception copyEx)
-                {
-                    Logger.LogHelper.Instance.LogError("Keeping the unreadable settings failed: " + copyEx.Message);
+                    try
+                    {
+                        File.Copy(path, path + ".bak", true);
+                    }
+                    catch (Exception copyEx)
+                    {
+                        Logger.LogHelper.Instance.LogError("Keeping the unreadable settings failed: " + copyEx.Message);
+                    }
                 }
             }
             return new ConfigData();
