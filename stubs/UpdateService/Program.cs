@@ -1,5 +1,5 @@
 // Stand-in for the update service, which can't be had here. It serves the files of one folder over HTTP on
-// loopback: the update manifest (the BuildData XML of 002_QuadeDex/src/Data/BuildData.cs, for example
+// loopback: the update manifest (the BuildData XML of QuadeDex/src/Data/BuildData.cs, for example
 // update.xml) and the installer it names.
 // Usage: dotnet UpdateService.dll PORT FOLDER   (then set UpdateHost to http://127.0.0.1:PORT/update.xml)
 using System;
