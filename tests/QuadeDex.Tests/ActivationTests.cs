@@ -24,7 +24,7 @@ namespace QuadeDex.Tests
             return Convert.ToHexString(data.Concat(MD5.HashData(data).Take(2)).ToArray());
         }
 
-        // J28: the code entered (or read from the card) gives back the card's MAC and its upload key.
+        // The code entered (or read from the card) gives back the card's MAC and its upload key.
         [Fact]
         public void ActivationCodeIsDecodedToMacAndEntropy()
         {
@@ -38,7 +38,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J28: a damaged code gives an empty MAC, which the page and the validation rule refuse.
+        // A damaged code gives an empty MAC, which the page and the validation rule refuse.
         [Fact]
         public void DamagedActivationCodesAreRefused()
         {
@@ -60,7 +60,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J32, J8: a completed activation (ActivateAlnoRexWizardViewModel.Complete) leaves the card, its upload key
+        // A completed activation (ActivateAlnoRexWizardViewModel.Complete) leaves the card, its upload key
         // and its network in the saved settings and in the registry; activating the same card again replaces it.
         [Fact]
         public void CompletedActivationLeavesOneCardInSettingsAndRegistry()

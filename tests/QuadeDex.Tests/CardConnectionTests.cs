@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J15, J21: the status a card carries through a transfer: the receive thread's StartSession (SetStartTransfer),
+    // The status a card carries through a transfer: the receive thread's StartSession (SetStartTransfer),
     // the receiver's last-photo timer (started when its last client leaves, stopped when one comes) and the card's own
     // 15 s timer. The Wi-Fi part of the helper (scan, connect, disconnect) needs Windows' wlanapi and is only read.
     public class CardConnectionTests
@@ -33,7 +33,7 @@ namespace QuadeDex.Tests
             return condition();
         }
 
-        // J15/J21: a session makes the card Transferring (clearing the last roll's LastPhotoInRoll); 10 s after the last
+        // A session makes the card Transferring (clearing the last roll's LastPhotoInRoll); 10 s after the last
         // client left, it ends: Transferring off, LastPhotoInRoll on, and 15 s later the card's own timer clears
         // LastPhotoInRoll and raises LastPhotoInRollEvent. A timer stopped by a returning client leaves the transfer running.
         [Fact]

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J16, J29, J30, J31, J6, J25: the cloud account against the cloud service's stand-in (token lifetime 2 s).
+    // The cloud account against the cloud service's stand-in (token lifetime 2 s).
     public class CloudAccountTests : IDisposable
     {
         private class CloudLogin : ICloudLogin
@@ -102,7 +102,7 @@ namespace QuadeDex.Tests
             return RefreshTokenHelper.Instance.HandleHttpException(error);
         }
 
-        // J30 then J29/J16: a signed-up account logs in and its UserInfoData comes back.
+        // A signed-up account logs in and its UserInfoData comes back.
         [Fact]
         public void SignedUpAccountLogsIn()
         {
@@ -113,7 +113,7 @@ namespace QuadeDex.Tests
             Assert.Equal(login.CurrentUserMail, CloudDataManager.Instance.UserInfoDataWrapper.UserInfoData.email);
         }
 
-        // J29/J30 error paths: wrong password, taken e-mail (any case), invalid sign-up, no service.
+        // Error paths: wrong password, taken e-mail (any case), invalid sign-up, no service.
         [Fact]
         public void FailuresComeBackAsTheirHttpStatus()
         {
@@ -132,7 +132,7 @@ namespace QuadeDex.Tests
             Assert.Equal(HttpStatusCode.ServiceUnavailable, Login(login));
         }
 
-        // J31 (and PusherHelper's user-info refresh, J16): the expiry is the one the service sent; unpaid = creation date.
+        // The expiry is the one the service sent (also after PusherHelper's user-info refresh); unpaid = creation date.
         [Fact]
         public void ExpiryIsTheOneTheServiceSent()
         {
@@ -149,7 +149,7 @@ namespace QuadeDex.Tests
             Assert.Equal(new DateTime(2031, 5, 6, 7, 8, 9, DateTimeKind.Utc), CloudDataManager.Instance.UserInfoDataWrapper.ExpireDateTime.ToUniversalTime());
         }
 
-        // J25/J17 pre-check: an expired access token is renewed once with its refresh token.
+        // The transfers' pre-check: an expired access token is renewed once with its refresh token.
         [Fact]
         public void ExpiredTokenIsRenewed()
         {
@@ -166,7 +166,7 @@ namespace QuadeDex.Tests
             Assert.False(RefreshTokenHelper.Instance.CheckToken());
         }
 
-        // J25: the result of a failed upload decides retry (Nothing), skip (Continue) or pause (Pause).
+        // The result of a failed upload decides retry (Nothing), skip (Continue) or pause (Pause).
         [Fact]
         public void FailedRequestsChooseRetrySkipOrPause()
         {
@@ -192,7 +192,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J16 start-up and J6: the saved account restores CloudDataManager after a restart; logging out or
+        // The saved account restores CloudDataManager after a restart; logging out or
         // another user changes that, and another user does not inherit the cloud records.
         [Fact]
         public void SavedAccountLogsInAgainAfterRestart()

@@ -14,10 +14,10 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J24: a FlashAir card's files listed and downloaded over its HTTP interface and handed to the tray's delegate.
+    // A FlashAir card's files listed and downloaded over its HTTP interface and handed to the tray's delegate.
     public class FlashAirTests : IDisposable
     {
-        // The first commit's FlashAirMediaRecipientDelegate.CardDeliveredMedia calls System.Windows.Application, which
+        // FlashAirMediaRecipientDelegate.CardDeliveredMedia calls System.Windows.Application, which
         // cannot load here: this one takes its place and records what the receiver hands it (a name in Refuse is not filed).
         private class RecordingDelegate : FlashAirMediaRecipientDelegate
         {
@@ -132,7 +132,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J24: sub-folders are walked, hidden/system entries and folders are not fetched, a name may hold a comma;
+        // Sub-folders are walked, hidden/system entries and folders are not fetched, a name may hold a comma;
         // each file goes to the delegate with the card's MAC and its FAT date; what was filed never comes again,
         // what the delegate could not file comes again on the next visit.
         [Fact]
@@ -159,7 +159,7 @@ namespace QuadeDex.Tests
             Assert.Empty(FetchedOnce());
         }
 
-        // J9/J10/J23/J24: each network's passphrase is kept in the helper's file and read back by a later run.
+        // Each network's passphrase is kept in the helper's file and read back by a later run.
         [Fact]
         public void PassphrasesAreKeptPerNetwork()
         {

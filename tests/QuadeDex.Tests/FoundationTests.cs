@@ -26,7 +26,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J19: a file's signature is MD5(write ticks | path | length); the card's MAC as the settings store it.
+        // A file's signature is MD5(write ticks | path | length); the card's MAC as the settings store it.
         [Fact]
         public void FileSignatureAndDelimitedMac()
         {
@@ -40,7 +40,7 @@ namespace QuadeDex.Tests
             Assert.Equal("00-18-56-12-34-ab", Utility.GetMACAddressDelimetedByString("0018561234ab", "-"));
         }
 
-        // J6: switching user deletes server.db and leaves an empty upload_files table; the card uploads stay.
+        // Switching user deletes server.db and leaves an empty upload_files table; the card uploads stay.
         [Fact]
         public void SwitchUserResetsTheCloudDatabases()
         {
@@ -72,7 +72,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J19/J21: a recorded upload is found again (new connection, pending list) until marked delivered; a
+        // A recorded upload is found again (new connection, pending list) until marked delivered; a
         // signature already recorded is not added twice.
         [Fact]
         public void CardUploadsOutliveARestartAndDuplicatesAreFound()
@@ -110,7 +110,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J3 -> J2: LaunchActivation's arguments read back as ParseParams does.
+        // LaunchActivation's arguments read back as ParseParams does.
         [Fact]
         public void HandOffArgumentsCarryTheAccount()
         {
@@ -128,7 +128,7 @@ namespace QuadeDex.Tests
             Assert.Equal(new DateTime(2027, 3, 1, 12, 0, 0, DateTimeKind.Utc), new UserInfoDataWrapper(userRead).ExpireDateTime.ToUniversalTime());
         }
 
-        // J19: credential and integrity digests: MD5 fed in pieces, restarted by MD5Init, reused after MD5Final.
+        // Credential and integrity digests: MD5 fed in pieces, restarted by MD5Init, reused after MD5Final.
         [Fact]
         public void CardDigestIsMd5FedInPieces()
         {
@@ -151,7 +151,7 @@ namespace QuadeDex.Tests
             Assert.Equal("001856", DataConvertHelper.Encode(mac, 3));
         }
 
-        // J19: the EXIF date a photo is filed by, from the 256 KiB ExifDataFromSpoolFile writes: DateTimeOriginal,
+        // The EXIF date a photo is filed by, from the 256 KiB ExifDataFromSpoolFile writes: DateTimeOriginal,
         // else IFD0's DateTime; either byte order.
         [Fact]
         public void ExifDateOfASpooledJpeg()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J5: the options window edits the cards' settings and writes them on OK or Apply; Remove deactivates a card.
+    // The options window edits the cards' settings and writes them on OK or Apply; Remove deactivates a card.
     public class OptionsTests
     {
         private static MobiCardData AddCard(string mac)

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J19, J21: the card receive service: the server the tray listens with, and the delivery of pending uploads.
+    // The card receive service: the server the tray listens with, and the delivery of pending uploads.
     public class ReceiveTests
     {
         private readonly object mLocker = new object();
@@ -33,7 +33,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J19: the tray's server (InitServer): each card is reported as it connects, its bytes arrive from its own
+        // The tray's server (InitServer): each card is reported as it connects, its bytes arrive from its own
         // client and only after it was reported, the answer reaches it, a closed or reset card is reported once.
         [Fact]
         public void ServerReportsEachCardAndItsBytesAndAnswersIt()
@@ -131,7 +131,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J21: the tray's HandlePendingCard after the constructor loaded the pending list: of the uploads in the client
+        // The tray's HandlePendingCard after the constructor loaded the pending list: of the uploads in the client
         // database, only the one received but not delivered whose unpacked file is present is delivered; while the
         // destination is offline it stays pending with its spool file, at the next start it is delivered, its record
         // marked delivered and its spool file removed.

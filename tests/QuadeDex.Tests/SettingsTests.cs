@@ -30,7 +30,7 @@ namespace QuadeDex.Tests
             return string.Join(",", media.Select(m => m.Type + ":" + m.Folder + ":" + m.AddDate));
         }
 
-        // J5, J13: the settings committed in the options and written at exit come back at the next start.
+        // The settings committed in the options and written at exit come back at the next start.
         [Fact]
         public void SettingsAreSavedAndLoadedBackWithCardsAndFolders()
         {
@@ -72,7 +72,7 @@ namespace QuadeDex.Tests
             Assert.Equal("<Config><Cards><Card", File.ReadAllText(Path.Combine(folder, "Settings.xml.bak")));
         }
 
-        // J5: a "2.0" settings file (Config.xml) of the old version is carried over when no current one exists.
+        // A "2.0" settings file (Config.xml) of the old version is carried over when no current one exists.
         [Fact]
         public void OldVersionSettingsAreCarriedOver()
         {
@@ -104,7 +104,7 @@ namespace QuadeDex.Tests
             Assert.Equal("00-18-56-61-D2-65", Assert.Single(new ConfigDataHelper(folder).ConfigData.Cards).MacAddress);
         }
 
-        // J19, J23, J24: a card, a Wi-Fi camera and a FlashAir card are found in the settings by their MAC address.
+        // A card, a Wi-Fi camera and a FlashAir card are found in the settings by their MAC address.
         [Fact]
         public void FindWithMacFindsTheEntryOfTheSettings()
         {
@@ -133,7 +133,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J15, J5: the current card changes with one event per change; removing a card (RemoveExpanderCommand)
+        // The current card changes with one event per change; removing a card (RemoveExpanderCommand)
         // drops it from the settings and the registry and clears it as the current card.
         [Fact]
         public void RegistryChangesCurrentCardAndDeactivates()
@@ -173,7 +173,7 @@ namespace QuadeDex.Tests
             }
         }
 
-        // J19: the folders and date-folder choices set on a card are those the delivery finds by media type
+        // The folders and date-folder choices set on a card are those the delivery finds by media type
         // (CardMediaRecipientDelegate: JPG "2", video "3", other "1"; a date folder when AddDate is YearMonthDay).
         [Fact]
         public void CardFoldersAndDateFolderAreTheOnesDeliveryReads()

@@ -24,7 +24,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J16, J17, J25: the cloud transfers of a logged-in account, against the cloud service's stand-in.
+    // The cloud transfers of a logged-in account, against the cloud service's stand-in.
     public class TransferTests : IDisposable
     {
         private readonly string mFolder = TestEnvironment.NewFolder();
@@ -170,7 +170,7 @@ namespace QuadeDex.Tests
         [Fact]
         public void PreCloudCheckRefusesWithoutAnAccountOrAWorkingToken()
         {
-            // J16: transfers start only with a logged-in account whose token the service accepts.
+            // Transfers start only with a logged-in account whose token the service accepts.
             Assert.False(AlnoRexTransferManager.Instance.PreCloudCheck());
             LogIn();
             Assert.True(AlnoRexTransferManager.Instance.PreCloudCheck());
@@ -181,7 +181,7 @@ namespace QuadeDex.Tests
         [Fact]
         public void UploadSendsEachDeliveredFileOnce()
         {
-            // J16: the delivered photos and videos go up once and are marked online; a received file not delivered
+            // The delivered photos and videos go up once and are marked online; a received file not delivered
             // yet (no FilePath) does not go up.
             LogIn();
             AlnoRexCardUploadManager.Instance.Init();
@@ -204,7 +204,7 @@ namespace QuadeDex.Tests
         [Fact]
         public void DownloadPutsTheAccountsNewMediaIntoTheDownloadFolders()
         {
-            // J17: the media not on this machine come down by type, beside (not over) a file of the same name, once;
+            // The media not on this machine come down by type, beside (not over) a file of the same name, once;
             // an expired token is renewed on the way.
             LogIn();
             CloudUserInfo folders = UseDownloadFolders();
@@ -235,7 +235,7 @@ namespace QuadeDex.Tests
         [Fact]
         public void SyncAfterALogOutSendsAndFetchesNothingTheAccountHolds()
         {
-            // J16, J17: the panel's Log out resets the records; at the same account's next log-in the transfers know
+            // The panel's Log out resets the records; at the same account's next log-in the transfers know
             // its media by their signatures: a delivered file is not sent again, a medium downloaded beside a file of
             // the same name is not fetched again.
             LogIn();
@@ -262,7 +262,7 @@ namespace QuadeDex.Tests
         [Fact]
         public void DragDropUploadSendsItsListAndKeepsItAcrossCloseAndInit()
         {
-            // J25: the dropped files go up and are recorded, a file gone meanwhile is skipped; a list not sent yet is
+            // The dropped files go up and are recorded, a file gone meanwhile is skipped; a list not sent yet is
             // saved at Close (log-out, exit) and read back at Init (log-in).
             LogIn();
             string[] paths = { NewFile("d1.jpg", 150000), Path.Combine(mFolder, "gone.jpg"), NewFile("d2.mp4", 80000) };

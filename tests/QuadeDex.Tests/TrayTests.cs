@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J1: at a start with no account logged in, the tray records the cards activated on this machine, each once.
+    // At a start with no account logged in, the tray records the cards activated on this machine, each once.
     public class TrayTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J22: the update check and the installer download, against the update service's stand-in.
+    // The update check and the installer download, against the update service's stand-in.
     public class UpdateTests : IDisposable
     {
         private readonly string mFolder = TestEnvironment.NewFolder();
@@ -32,7 +32,7 @@ namespace QuadeDex.Tests
             ConfigDataHelper.Instance.ConfigData.UpdateHost = "http://127.0.0.1:" + mPort + "/update.xml";
             bool? arrived = null;
             ManualResetEventSlim done = new ManualResetEventSlim();
-            UpdateArrivedEventHandle handler = bArrivable => { arrived = bArrivable; done.Set(); };
+            UpdateArrivedEventHandle handler = bNewVersionAvailable => { arrived = bNewVersionAvailable; done.Set(); };
             CheckUpdateHelper.Instance.UpdateVersionArrivedEvent += handler;
             CheckUpdateHelper.Instance.Start();
             Assert.True(done.Wait(10000));

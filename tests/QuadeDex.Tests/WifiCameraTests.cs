@@ -11,7 +11,7 @@ using Xunit;
 
 namespace QuadeDex.Tests
 {
-    // J23: a Wi-Fi camera other than a GoPro received through the camera SDK, which stubs/bsptpWrapper stands in for
+    // A Wi-Fi camera other than a GoPro received through the camera SDK, which stubs/bsptpWrapper stands in for
     // (built beside the tests): its camera is the folder that BSPTP_CAMERA_FOLDER names.
     public class WifiCameraTests : IDisposable
     {
@@ -59,7 +59,7 @@ namespace QuadeDex.Tests
             return mDelegate.Delivered.ToArray();
         }
 
-        // J23: the photos are received whole (one larger than the SDK's blocks) and handed to the delegate with the
+        // The photos are received whole (one larger than the SDK's blocks) and handed to the delegate with the
         // camera's MAC; the video only once the camera's videos are transferred; nothing twice; a camera that is not
         // found gives nothing.
         [Fact]
