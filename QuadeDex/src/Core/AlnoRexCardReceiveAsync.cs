@@ -44,7 +44,7 @@ namespace QuadeDex.Core
 					if (deliveredPath.Length > 0)
 					{
 						upload.FilePath = deliveredPath;
-						upload.Flags |= 12;
+						upload.Flags |= AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_DESKTOP | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ALNOREX_VIEW;
 						AlnoRexCardUploadManager.Instance.UpdateWithCardUpload(upload);
 					}
 					mCardMediaRecipientDelegate.CardFinishedTransfer(upload, deliveredPath.Length > 0);

@@ -61,7 +61,7 @@ namespace QuadeDex.Core
 		private string mMACAddress = string.Empty;
 		private string mOutSNonce = string.Empty;
 		private int mInFlags;
-		private int mTransparentMode;
+		private int mTransferMode;
 		private string mInFileName = string.Empty;
 		private string mInFileSignature = string.Empty;
 		private string mInIntegrityDigest = string.Empty;
@@ -194,19 +194,19 @@ namespace QuadeDex.Core
 		}
 		private object mReceiveLocker = new object();
 
-		private string HttpInputHandle(byte[] mReceiveData)
+		private string HttpInputHandle(byte[] receiveData)
 		{
 			lock (mReceiveLocker)
 			{
-				int receiveLength = mReceiveData.Length;
+				int receiveLength = receiveData.Length;
 				string strReceive = string.Empty;
-				if (mReceiveData.Length == 0)
+				if (receiveData.Length == 0)
 				{
 					return string.Empty;
 				}
 				bTransferData = true;
 
-				var str = Encoding.Default.GetString(mReceiveData, 0, mReceiveData.Length);
+				var str = Encoding.Default.GetString(receiveData, 0, receiveData.Length);
 				if (mHttpRequestStatus != HTTPREQUESTSTATUS.HTTP_REQUEST_STATE_RECEIVING_BODY_MULTIPART)
 				{
 					if ((mHttpInputBuffer.Count + receiveLength) >= 32768)
@@ -215,7 +215,7 @@ namespace QuadeDex.Core
 						ResponseFailed(mCurrentTcpClient, string.Format(SOAP_BODY_FAULT, 4, "HTTP input buffer overflow before the end of headers"));
 						return strReceive;
 					}
-					mHttpInputBuffer.AddRange(mReceiveData);
+					mHttpInputBuffer.AddRange(receiveData);
 				}
 				if (bAfterStartSession)
 				{
@@ -301,10 +301,10 @@ namespace QuadeDex.Core
 										if (mHttpHeads.ContainsKey("Content-Type"))
 										{
 											string contentType = mHttpHeads["Content-Type"];
-											int boundaryLength = contentType.IndexOf("boundary=");
-											if (boundaryLength >= 0)
+											int boundaryOffset = contentType.IndexOf("boundary=");
+											if (boundaryOffset >= 0)
 											{
-												mMultipartBoundaryString = contentType.Substring(boundaryLength + 9);
+												mMultipartBoundaryString = contentType.Substring(boundaryOffset + 9);
 												LogHelper.Instance.LogInfo("MultipartBoundaryString = " + mMultipartBoundaryString);
 											}
 										}
@@ -367,7 +367,7 @@ namespace QuadeDex.Core
 
 							if (receiveLength <= 0)
 							{
-								mReceiveData = new byte[0];
+								receiveData = new byte[0];
 								
 							}
 							if (mFileSize == 0)
@@ -376,7 +376,7 @@ namespace QuadeDex.Core
 							}
 							byte[] test = mHttpInputBuffer.ToArray(typeof(byte)) as byte[];
 
-							strReceive = ReceivedUploadData(mReceiveData, mReceiveData.Length);
+							strReceive = ReceivedUploadData(receiveData, receiveData.Length);
 							bTransferData = false;
 							return strReceive;
 						case HTTPREQUESTSTATUS.HTTP_REQUEST_STATE_DRAINING:
@@ -396,10 +396,10 @@ namespace QuadeDex.Core
 			{
 				return;
 			}
-			var fileSignatureStart = dataString.IndexOf(FILESIGNATUREENDTAG);
-			if (fileSignatureStart > 0)
+			var fileSignatureEnd = dataString.IndexOf(FILESIGNATUREENDTAG);
+			if (fileSignatureEnd > 0)
 			{
-				var signature = dataString.Substring(fileSignatureStart - 32, 32);
+				var signature = dataString.Substring(fileSignatureEnd - 32, 32);
 				LogHelper.Instance.LogDebug("ReceivedUploadHeader filesignature = " + signature);
 
 				if (mFileSize == 0)
@@ -450,11 +450,11 @@ namespace QuadeDex.Core
 				requestString = mHttpHeads["SOAPAction"];
 				xmlDocument = new XmlDocument();
 				byte[] tempBytes = mHttpInputBuffer.ToArray(typeof(byte)) as byte[];
-				string str = Encoding.Default.GetString(tempBytes);
-				LogHelper.Instance.LogDebug("StartSession = " + str);
+				string inputXmlString = Encoding.Default.GetString(tempBytes);
+				LogHelper.Instance.LogDebug("StartSession = " + inputXmlString);
 				try
 				{
-					xmlDocument.LoadXml(str);
+					xmlDocument.LoadXml(inputXmlString);
 				}
 				catch
 				{
@@ -532,23 +532,23 @@ namespace QuadeDex.Core
 		private void ReceivedMarkLastPhotoInRoll()
 		{
 			LogHelper.Instance.LogInfo("ReceivedMarkLastPhotoInRoll");
-			string httpOutputBuffer = string.Empty;
-			httpOutputBuffer += XML_DOC;
-			httpOutputBuffer += SOAP_ENVELOPE_BEGIN;
-			httpOutputBuffer += string.Format(SOAP_BODY_FAULT, 2, "Last Photo");
+			string soapResponse = string.Empty;
+			soapResponse += XML_DOC;
+			soapResponse += SOAP_ENVELOPE_BEGIN;
+			soapResponse += string.Format(SOAP_BODY_FAULT, 2, "Last Photo");
 			SetHeaderValue("Connection", "Close");
-			httpOutputBuffer += SOAP_ENVELOPE_END;
+			soapResponse += SOAP_ENVELOPE_END;
 			string outputBuffer = string.Empty;
-			outputBuffer += CreateResponseHeaders(httpOutputBuffer.Length);
-			outputBuffer += httpOutputBuffer;
+			outputBuffer += CreateResponseHeaders(soapResponse.Length);
+			outputBuffer += soapResponse;
 			mHttpOutputBuffer = outputBuffer;
 		}
 		private void ReceivedStartSessionRequest(TcpClient tcpClient, XmlDocument xmlDocument)
 		{
 			string cnonce = null;
-			string httpOutputBuffer = string.Empty;
-			httpOutputBuffer += XML_DOC;
-			httpOutputBuffer += SOAP_ENVELOPE_BEGIN;
+			string soapResponse = string.Empty;
+			soapResponse += XML_DOC;
+			soapResponse += SOAP_ENVELOPE_BEGIN;
 			XmlNode root = xmlDocument.DocumentElement;
 			XmlNamespaceManager ns = new XmlNamespaceManager(xmlDocument.NameTable);
 			ns.AddNamespace("SOAP-ENV", "http://schemas.xmlsoap.org/soap/envelope/");
@@ -568,7 +568,7 @@ namespace QuadeDex.Core
 					{
 						if (localCardData.MacAddress == macAddress)
 						{
-							if (localCardData.IsMobiProCard && localCardData.UploadKey != "00000000000000000000000000000000")
+							if (localCardData.IsMobiProCard && localCardData.UploadKey != MobiCardData.DEFAULT_UPLOADKEY)
 							{
 								LogHelper.Instance.LogDebug("Infrastructure connect mobiCard mac = " + localCardData.MacAddress);
 								mHost.CurrentMobiCardData = localCardData;
@@ -598,7 +598,7 @@ namespace QuadeDex.Core
 			if (mMACAddress == null || cnonce == null || cnonce.Length != 32)
 			{
 				//连接失败
-				httpOutputBuffer += string.Format(SOAP_BODY_FAULT, 2, "Missing or invalid parameters");
+				soapResponse += string.Format(SOAP_BODY_FAULT, 2, "Missing or invalid parameters");
 				SetHeaderValue("Connection", "Close");
 			}
 			else
@@ -607,7 +607,7 @@ namespace QuadeDex.Core
 				if (card == null)
 				{
 					//找不到卡
-					httpOutputBuffer += string.Format(SOAP_BODY_FAULT, 3, "This device is not authorized to receive content from the card");
+					soapResponse += string.Format(SOAP_BODY_FAULT, 3, "This device is not authorized to receive content from the card");
 					SetHeaderValue("Connection", "Close");
 				}
 				else
@@ -623,10 +623,10 @@ namespace QuadeDex.Core
 					LogHelper.Instance.LogDebug("cnonce = " + cnonce);
 					
 					//获取uploadkey
-					mUploadKey = mHost.CurrentMobiCardData.IsInfrastructureMode? mHost.CurrentMobiCardData.UploadKey : "00000000000000000000000000000000";
-					mTransparentMode = (card.IsRAWEnable && card.IsMobiPro) ? 546 : 34;
+					mUploadKey = mHost.CurrentMobiCardData.IsInfrastructureMode? mHost.CurrentMobiCardData.UploadKey : MobiCardData.DEFAULT_UPLOADKEY;
+					mTransferMode = (card.IsRAWEnable && card.IsMobiPro) ? 546 : 34;
 
-					long snonce = 0;
+					long transferModeTimestamp = 0;
 					byte[] text = new byte[38];
 					Array.Copy(DataConvertHelper.Decode(mMACAddress), text, 6);
 					Array.Copy(DataConvertHelper.Decode(cnonce), 0, text, 6, 16);
@@ -643,11 +643,11 @@ namespace QuadeDex.Core
 					mOutSNonce = DataConvertHelper.Encode(buffer, 16);
 					string recordBuffer = "<credential>" + credential + "</credential>"
 						+ "<snonce>" + mOutSNonce + "</snonce>"
-						+ "<transfermode>" + mTransparentMode + "</transfermode>"
-						+ "<transfermodetimestamp>" + snonce + "</transfermodetimestamp>"
+						+ "<transfermode>" + mTransferMode + "</transfermode>"
+						+ "<transfermodetimestamp>" + transferModeTimestamp + "</transfermodetimestamp>"
 						+ "<upsyncallowed>true</upsyncallowed>";
 
-					httpOutputBuffer += string.Format(SOAP_BODY_RESPONSE_FORMAT, "StartSession", recordBuffer);
+					soapResponse += string.Format(SOAP_BODY_RESPONSE_FORMAT, "StartSession", recordBuffer);
 
 					mAlnoRexCardTransferTag = new AlnoRexCardTransferTag();
 					mAlnoRexCardTransferTag.UploadKey = mUploadKey;
@@ -670,10 +670,10 @@ namespace QuadeDex.Core
 				{ }
 				mCurrentTcpClient = tcpClient;
 			}
-			httpOutputBuffer += SOAP_ENVELOPE_END;
+			soapResponse += SOAP_ENVELOPE_END;
 			string outputBuffer = string.Empty;
-			outputBuffer += CreateResponseHeaders(httpOutputBuffer.Length);
-			outputBuffer += httpOutputBuffer;
+			outputBuffer += CreateResponseHeaders(soapResponse.Length);
+			outputBuffer += soapResponse;
 			mHttpOutputBuffer = outputBuffer;
 		}
 
@@ -776,15 +776,15 @@ namespace QuadeDex.Core
 
 				int offset = -1;
 
-				ArrayList arrayTest = new ArrayList(mMutipartBuffer);
-				arrayTest.AddRange(receiveData);
-				string mMutlipartBufferStr = ConvertBytesArray2StringAsic(arrayTest);
-				LogHelper.Instance.LogDebug(string.Format("mMutlipartBufferStr = {0} ", mMutlipartBufferStr));
+				ArrayList multipartData = new ArrayList(mMutipartBuffer);
+				multipartData.AddRange(receiveData);
+				string multipartString = ConvertBytesArray2StringAsic(multipartData);
+				LogHelper.Instance.LogDebug(string.Format("mMutlipartBufferStr = {0} ", multipartString));
 
-				while ((offset = mMutlipartBufferStr.IndexOf(boundaryString, offset + 1)) != -1)
+				while ((offset = multipartString.IndexOf(boundaryString, offset + 1)) != -1)
 				{
-					if (mMutlipartBufferStr.Substring(offset - 2, 2).Equals("\r\n")
-						&& mMutlipartBufferStr.IndexOf(HTTP_MULTIPART_INTEGRITYDIGEST_HEADER, offset) == offset + mMultipartBoundaryString.Length + 4)
+					if (multipartString.Substring(offset - 2, 2).Equals("\r\n")
+						&& multipartString.IndexOf(HTTP_MULTIPART_INTEGRITYDIGEST_HEADER, offset) == offset + mMultipartBoundaryString.Length + 4)
 					{
 						 LogHelper.Instance.LogDebug("ReceivedUploadData Break");
 						break;
@@ -792,7 +792,7 @@ namespace QuadeDex.Core
 				}
 				LogHelper.Instance.LogDebug(string.Format("offset = {0} ", offset));
 				bool receiveOnlyData = false;
-				if (offset == -1 && arrayTest.Count > 0)
+				if (offset == -1 && multipartData.Count > 0)
 				{
 					receiveOnlyData = true;
 				}
@@ -800,7 +800,7 @@ namespace QuadeDex.Core
 				if (receiveOnlyData)
 				{
 					LogHelper.Instance.LogDebug("Receiver Only Data !!!!!!!!!!!!!!!!!!");
-					string rawUploadString = ConvertBytesArray2String(arrayTest);
+					string rawUploadString = ConvertBytesArray2String(multipartData);
 					LogHelper.Instance.LogDebug(rawUploadString);
 					mMutipartBuffer.AddRange(receiveData);
 					return string.Empty;
@@ -809,23 +809,23 @@ namespace QuadeDex.Core
 				int skip = "--".Length + mMultipartBoundaryString.Length
 					+ "\r\n".Length + HTTP_MULTIPART_INTEGRITYDIGEST_HEADER.Length + "\r\n\r\n".Length;
 
-				LogHelper.Instance.LogDebug(string.Format("offset = {0} skip = {1} mMutlipartBufferStr Length = {2} mMutipartBuffer count = {3}",offset, skip, mMutlipartBufferStr.Length, mMutipartBuffer.Count));
-				if ((offset + skip + 32) > mMutlipartBufferStr.Length)
+				LogHelper.Instance.LogDebug(string.Format("offset = {0} skip = {1} mMutlipartBufferStr Length = {2} mMutipartBuffer count = {3}",offset, skip, multipartString.Length, mMutipartBuffer.Count));
+				if ((offset + skip + 32) > multipartString.Length)
 				{
 					return string.Empty;
 				}
 
 				LogHelper.Instance.LogInfo("Located integrity digest in multipart content");
 
-				mInIntegrityDigest = mMutlipartBufferStr.Substring(offset + skip, 32);
+				mInIntegrityDigest = multipartString.Substring(offset + skip, 32);
 				LogHelper.Instance.LogInfo(string.Format("mInIntegrityDigest = {0} ", mInIntegrityDigest));
 				
 				int integrityDigestOffset = offset - "\r\n".Length;
-				int removeLength = mMutlipartBufferStr.Length - integrityDigestOffset;
-				mMutlipartBufferStr = mMutlipartBufferStr.Remove(integrityDigestOffset);
+				int removeLength = multipartString.Length - integrityDigestOffset;
+				multipartString = multipartString.Remove(integrityDigestOffset);
 
-				arrayTest.RemoveRange(arrayTest.Count - removeLength, removeLength);
-				receiveData = arrayTest.ToArray(typeof(byte)) as byte[];
+				multipartData.RemoveRange(multipartData.Count - removeLength, removeLength);
+				receiveData = multipartData.ToArray(typeof(byte)) as byte[];
 				receiveLength = receiveData.Length;
 
 				mMutipartBuffer.Clear();
@@ -979,7 +979,7 @@ namespace QuadeDex.Core
 					mCardUpload = AlnoRexCardUploadManager.Instance.CardUploadBySignature(mInFileSignature);
 					if (mCardUpload != null)
 					{
-						if ((mInFlags & ~mCardUpload.Flags & 14) != 0)
+						if ((mInFlags & ~mCardUpload.Flags & (AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ONLINE | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_DESKTOP | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ALNOREX_VIEW)) != 0)
 						{
 							LogHelper.Instance.LogWarn(string.Format("Receiving previously-recorded file \"{0}\" (ID {1}) from {2} for new destinations", mInFileName, mCardUpload.FileID, mMACAddress));
 
@@ -1016,7 +1016,7 @@ namespace QuadeDex.Core
 								}
 							}
 
-							mInFlags &= ~(mCardUpload.Flags & 14);
+							mInFlags &= ~(mCardUpload.Flags & (AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ONLINE | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_DESKTOP | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ALNOREX_VIEW));
 
 							if (mSpoolFileOffset > 0)
 							{
@@ -1082,7 +1082,7 @@ namespace QuadeDex.Core
 					mHost.RemoveAlnoRexCardTransferTag(mAlnoRexCardTransferTag.Filesignature);
 				}
 				LogHelper.Instance.LogDebug("FinishedReceivingUpload 1 mInFlags = " + mInFlags);
-				if ((mInFlags & 14) == 0)
+				if ((mInFlags & (AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ONLINE | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_DESKTOP | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ALNOREX_VIEW)) == 0)
 				{
 					finished = true;
 				}
@@ -1150,7 +1150,7 @@ namespace QuadeDex.Core
 									{
 										finished = true;
 										mCardUpload.FilePath = newDeliverPathname;
-										mInFlags = 12;
+										mInFlags = AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_DESKTOP | AlnoRexCardReceiver.ALNOREX_UPLOAD_FLAG_DELIVER_ALNOREX_VIEW;
 									}
 									else
 									{
@@ -1384,14 +1384,14 @@ namespace QuadeDex.Core
 						fileStream.Seek(offset, SeekOrigin.Begin);
 						while (true)
 						{
-							byte[] gigest = new byte[512];
+							byte[] block = new byte[512];
 
-							if (fileStream.Read(gigest, 0, 512) < 512)
+							if (fileStream.Read(block, 0, 512) < 512)
 							{
 								break;
 							}
 							offset += 512;
-							byte[] digestBuffer = BitConverter.GetBytes(InternetCheckSum512Bytes(gigest, 512));
+							byte[] digestBuffer = BitConverter.GetBytes(InternetCheckSum512Bytes(block, 512));
 							mCustomMD5.MD5Update(digestBuffer, 2);
 						}
 					}
@@ -1414,14 +1414,14 @@ namespace QuadeDex.Core
 				{
 					while (true)
 					{
-						byte[] gigest = new byte[512];
+						byte[] block = new byte[512];
 
-						if (fileStream.Read(gigest, 0, 512) < 512)
+						if (fileStream.Read(block, 0, 512) < 512)
 						{
 							break;
 						}
 						times++;
-						byte[] digestBuffer = BitConverter.GetBytes(InternetCheckSum512Bytes(gigest, 512));
+						byte[] digestBuffer = BitConverter.GetBytes(InternetCheckSum512Bytes(block, 512));
 						mCustomMD5.MD5Update(digestBuffer, 2);
 					}
 				}
@@ -1608,8 +1608,8 @@ namespace QuadeDex.Core
 
 		private void DisconnectAysnc()
 		{
-			Thread mDisconnectThread = new Thread(DisconnectImpl);
-			mDisconnectThread.Start();
+			Thread disconnectThread = new Thread(DisconnectImpl);
+			disconnectThread.Start();
 		}
 
 		private void DisconnectImpl()

@@ -39,7 +39,7 @@ namespace QuadeDex.Data
             set { mCard.IsMobiPro = value; }
         }
 
-        public int TransparentMode
+        public int TransferMode
         {
             get { return (mCard.IsRAWEnable && mCard.IsMobiPro) ? RAW_TRANSFER_MODE : TRANSFER_MODE; }
         }

@@ -89,7 +89,7 @@ namespace LordaRex.Core
         private bool isMobProCard                               = false;
         private String mInIntegrityDigest                       = String.Empty;
         private bool bThumbnailExtractionAttempted              = false;
-        private Int32 mTransparentMode                          = 0;
+        private Int32 mTransferMode                             = 0;
         private string mUploadKey                               = String.Empty;
 
         // Information about the spooled tar-file:
@@ -328,12 +328,12 @@ namespace LordaRex.Core
                                     {
                                         if (mHttpHeads.ContainsKey("Content-Type"))
                                         {
-                                            string v = mHttpHeads["Content-Type"];
+                                            string contentType = mHttpHeads["Content-Type"];
 
-                                            int boundaryOffset = v.IndexOf("boundary=");
+                                            int boundaryOffset = contentType.IndexOf("boundary=");
                                             if (boundaryOffset >= 0)
                                             {
-                                                mMultipartBoundaryString = v.Substring(boundaryOffset + 9);
+                                                mMultipartBoundaryString = contentType.Substring(boundaryOffset + 9);
                                             }
                                         }
 
@@ -422,16 +422,16 @@ namespace LordaRex.Core
 
         private void ReceivedUploadHeader() 
         {
-            string utfString = ConvertBytesArray2String(mMutipartBuffer);
+            string dataString = ConvertBytesArray2String(mMutipartBuffer);
 
-            int eomOffset = utfString.IndexOf(EOM + EOM); 
+            int eomOffset = dataString.IndexOf(EOM + EOM); 
             if (eomOffset == -1)
             {
                 return;
             }
 
             // treat HTTPheads:
-            ExtractHeaderFromString(utfString.Substring(0, eomOffset));
+            ExtractHeaderFromString(dataString.Substring(0, eomOffset));
             if (mCurrentTcpClient != null)
             {
                 IPEndPoint ip = (IPEndPoint)mCurrentTcpClient.Client.RemoteEndPoint;
@@ -552,7 +552,7 @@ namespace LordaRex.Core
                     SettingDataManager.Instance.IsMobiPro = false;
                 }
                 mUploadKey		= SettingDataManager.Instance.UploadKey;
-                mTransparentMode		= SettingDataManager.Instance.TransparentMode;
+                mTransferMode		= SettingDataManager.Instance.TransferMode;
                 long transferTimeStamp = SettingDataManager.Instance.TransferModeTimestamp;
 
                 // Compute the (Byte)credential from the known values:
@@ -578,7 +578,7 @@ namespace LordaRex.Core
                 mOutSNonce = DataConvertHelper.Encode(snonceBytes, 16);
 
 			    // Format the response to return to the client
-			    String specialResponse = String.Format("<credential>{0}</credential><snonce>{1}</snonce><transfermode>{2}</transfermode><transfermodetimestamp>{3}</transfermodetimestamp><upsyncallowed>true</upsyncallowed>", credentialStr, mOutSNonce, mTransparentMode, transferTimeStamp);
+			    String specialResponse = String.Format("<credential>{0}</credential><snonce>{1}</snonce><transfermode>{2}</transfermode><transfermodetimestamp>{3}</transfermodetimestamp><upsyncallowed>true</upsyncallowed>", credentialStr, mOutSNonce, mTransferMode, transferTimeStamp);
                 soapBody += String.Format(SOAP_BODY_RESPONSE_FORMAT, "StartSession", specialResponse);
             }
 
@@ -599,8 +599,7 @@ namespace LordaRex.Core
         {
             byte[] inputBuffer = (byte[])arrayList.ToArray(typeof(byte));
             // one character a byte, so that the offsets found in the string are offsets in the buffer
-            string utfString = System.Text.Encoding.GetEncoding(28591).GetString(inputBuffer);
-            return utfString;
+            return System.Text.Encoding.GetEncoding(28591).GetString(inputBuffer);
         }
         private string ReceivedUploadData(byte[] receiveData, int receiveLength) 
         {
@@ -611,30 +610,30 @@ namespace LordaRex.Core
                 int position = -1;
 
                 mMutipartBuffer.AddRange(receiveData);
-                string utfString = ConvertBytesArray2String(mMutipartBuffer);
-                while ((position = utfString.IndexOf(keywordFromBoundary, position + 1)) != -1)
+                string dataString = ConvertBytesArray2String(mMutipartBuffer);
+                while ((position = dataString.IndexOf(keywordFromBoundary, position + 1)) != -1)
                 {
-                    bool bCheck = false;
+                    bool bMatched = false;
 
                     if (position > 0)
                     {
                         try
                         {
-                            if (utfString.Substring(position - 2, 2).Equals(EOM) && utfString.IndexOf(HTTP_MULTIPART_FILENAME_HEADER, position) == position + mMultipartBoundaryString.Length + 4)
+                            if (dataString.Substring(position - 2, 2).Equals(EOM) && dataString.IndexOf(HTTP_MULTIPART_FILENAME_HEADER, position) == position + mMultipartBoundaryString.Length + 4)
                             {
-                                bCheck = true;
+                                bMatched = true;
                             }
                         }
                         catch { }
                     }
                     else
                     {
-                        bCheck = true;
+                        bMatched = true;
                     }
                      
-                    if (bCheck)
+                    if (bMatched)
                     {
-                        int partHeadersEnd = utfString.IndexOf(EOM + EOM, position);
+                        int partHeadersEnd = dataString.IndexOf(EOM + EOM, position);
                         if (partHeadersEnd != -1)
                         {
                             mMultipartFormFileOffset = partHeadersEnd + 4;
@@ -670,10 +669,10 @@ namespace LordaRex.Core
                 int position = -1;
 
                 mMutipartBuffer.AddRange(receiveData);
-                string utfString = ConvertBytesArray2String(mMutipartBuffer);
-                while ((position = utfString.IndexOf(keywordFromBoundary, position + 1)) != -1)
+                string dataString = ConvertBytesArray2String(mMutipartBuffer);
+                while ((position = dataString.IndexOf(keywordFromBoundary, position + 1)) != -1)
                 {
-                    if (utfString.Substring(position - 2, 2).Equals(EOM) && utfString.IndexOf(HTTP_MULTIPART_INTEGRITYDIGEST_HEADER, position) == position + mMultipartBoundaryString.Length + 4)
+                    if (dataString.Substring(position - 2, 2).Equals(EOM) && dataString.IndexOf(HTTP_MULTIPART_INTEGRITYDIGEST_HEADER, position) == position + mMultipartBoundaryString.Length + 4)
                     {
                         break;
                     }
@@ -686,7 +685,7 @@ namespace LordaRex.Core
 
                 int digestLeadInLength = ("--".Length + mMultipartBoundaryString.Length + EOM.Length + HTTP_MULTIPART_INTEGRITYDIGEST_HEADER.Length + (EOM.Length*2));
                 // 32(MD5) 
-                if (position + digestLeadInLength + 32 > utfString.Length)
+                if (position + digestLeadInLength + 32 > dataString.Length)
                 {
                     return string.Empty;
                 }
@@ -694,14 +693,14 @@ namespace LordaRex.Core
                 
                 Logger.LogHelper.Instance.LogInfo("Located integrity digest in multipart content");
 
-                mInIntegrityDigest = utfString.Substring(position + digestLeadInLength, 32);
+                mInIntegrityDigest = dataString.Substring(position + digestLeadInLength, 32);
 
 
-                int startDigestLength = position - EOM.Length;
-                int tarContentLength = utfString.Length - startDigestLength;
+                int integrityDigestOffset = position - EOM.Length;
+                int removeLength = dataString.Length - integrityDigestOffset;
 
 
-                mMutipartBuffer.RemoveRange(startDigestLength, tarContentLength);
+                mMutipartBuffer.RemoveRange(integrityDigestOffset, removeLength);
 
                 
                 receiveData = (byte[])mMutipartBuffer.ToArray(typeof(byte));
@@ -859,8 +858,8 @@ namespace LordaRex.Core
                     }
                     else
                     {
-                        MediaType mt = AlnoRexCloud.Utilities.Utility.GetMediaType(mInFileName);
-                        mCardUpload = AlnoRexCardUploadManager.Instance.AddCardUpload(mInFileSignature, mMACAddress, mFileSize, mInFileName, 0, 0, mSpoolFileName, (int)mt);
+                        MediaType mediaType = AlnoRexCloud.Utilities.Utility.GetMediaType(mInFileName);
+                        mCardUpload = AlnoRexCardUploadManager.Instance.AddCardUpload(mInFileSignature, mMACAddress, mFileSize, mInFileName, 0, 0, mSpoolFileName, (int)mediaType);
                         mSpoolFileOffset = 0;
                         DBFolderManager.DeleteFile(mSpoolFileName);
                         try{
@@ -1129,12 +1128,12 @@ namespace LordaRex.Core
                 {
                     tis.GetNextEntry();
 
-                    byte[] ba = new byte[1024 * 256];
-			        tis.Read(ba, 0, ba.Length);
+                    byte[] buffer = new byte[1024 * 256];
+			        tis.Read(buffer, 0, buffer.Length);
 
                     using (FileStream tempfs = new FileStream(mSpoolFileName + "temp", FileMode.Create, FileAccess.ReadWrite))
                     {
-                        tempfs.Write(ba, 0, ba.Length);
+                        tempfs.Write(buffer, 0, buffer.Length);
                         tempfs.Flush();
                     }
 
@@ -1170,7 +1169,7 @@ namespace LordaRex.Core
                     {
                         byte[] dataSubrange = new byte[512];
 
-                        if (fs.Read(dataSubrange, 0, (Int32)512) < 512)
+                        if (fs.Read(dataSubrange, 0, 512) < 512)
                         {
                             break;
                         }
@@ -1183,7 +1182,7 @@ namespace LordaRex.Core
             catch
             {
             }
-            mUploadKey = "00000000000000000000000000000000";
+            mUploadKey = MobiCardData.DEFAULT_UPLOADKEY;
 
             byte[] output = new byte[16];
             byte[] input = DataConvertHelper.Decode(mUploadKey);
@@ -1207,7 +1206,7 @@ namespace LordaRex.Core
             }
             if (length == 1)
             {
-                checksum += (UInt16)bytes[cursor];
+                checksum += bytes[cursor];
             }
             checksum = (checksum >> 16) + (checksum & 0xffff);
 
