@@ -35,7 +35,7 @@ namespace QuadeDex
     {
         private AlnoRexCardReceiveAsync mAlnoRexCardReceiver = new AlnoRexCardReceiveAsync();
         private QuadeDexViewModel mQuadeDexViewModel = new QuadeDexViewModel();
-        private CloudTrayViewModel mCloudTranViewModel = new CloudTrayViewModel();
+        private CloudTrayViewModel mCloudTrayViewModel = new CloudTrayViewModel();
         private static AsyncTcpServer server;
 
         private DispatcherTimer mTrayAutoHideTimer = new DispatcherTimer();
@@ -49,9 +49,9 @@ namespace QuadeDex
             this.Closed += new EventHandler(AlnoRexWindow_Closed);
             this.Closing += new CancelEventHandler(AlnoRexTrayWindow_Closing);                        
             ConfigDataManager.Instance.AddMobiCardEvent += new EventHandler(Instance_AddMobiCardEvent);
-            this.DataContext = (QuadeDexViewModel)mQuadeDexViewModel;
+            this.DataContext = mQuadeDexViewModel;
 
-            loginMenuItemView.Init(this.mCloudTranViewModel);
+            loginMenuItemView.Init(this.mCloudTrayViewModel);
             BalloonsManager.Instance.Init(MyNotifyIcon,mContextMenu);
 
             mContextMenu.Opened += new RoutedEventHandler(mContextMenu_Opened);
@@ -120,8 +120,8 @@ namespace QuadeDex
                     LogHelper.Instance.LogInfo("Switch User");
                     QuadeDex.Utilities.Utility.SwitchUser();
                 }
-                mCloudTranViewModel.CurrentUserMail = UserPasswordHelper.Instance.UserMail;
-                mCloudTranViewModel.CurrentUserPassword = UserPasswordHelper.Instance.UserPassword;
+                mCloudTrayViewModel.CurrentUserMail = UserPasswordHelper.Instance.UserMail;
+                mCloudTrayViewModel.CurrentUserPassword = UserPasswordHelper.Instance.UserPassword;
                 loginMenuItemView.LoginSuccess();
             }
             else
@@ -141,7 +141,7 @@ namespace QuadeDex
         void mContextMenu_Opened(object sender, System.Windows.RoutedEventArgs e)
         {
             mQuadeDexViewModel.FireAvailableCardViewsChanged();
-            mCloudTranViewModel.UpdateManualMode();
+            mCloudTrayViewModel.UpdateManualMode();
         }
 
         private void InitLogin()
@@ -150,7 +150,7 @@ namespace QuadeDex
 
         private void Logout_Click(object sender, RoutedEventArgs e)
         {
-            mCloudTranViewModel.Logout();
+            mCloudTrayViewModel.Logout();
         }
 
         private void StartTrayAutoHideTimer()
@@ -170,14 +170,14 @@ namespace QuadeDex
             }
         }
 
-        void mCheckUpdateHelper_UpdateVersionArrivedEvent(bool bArrivable)
+        void mCheckUpdateHelper_UpdateVersionArrivedEvent(bool bNewVersionAvailable)
         {
             if (AdvancedWindowHelper.Instance.CurrentWindow != null)
             {
                 return;
             }
 
-            if (bArrivable)
+            if (bNewVersionAvailable)
             {
                 Application.Current.Dispatcher.BeginInvoke(
                     new Action(() =>
@@ -320,11 +320,11 @@ namespace QuadeDex
             {
             }
 
-            byte[] readBuffer = server.Encoding.GetBytes(data);
+            byte[] sendBuffer = server.Encoding.GetBytes(data);
 
             if (tcpclient != null)
             {
-                server.Send(tcpclient, readBuffer);
+                server.Send(tcpclient, sendBuffer);
             }                        
         }
 
@@ -443,7 +443,7 @@ namespace QuadeDex
 
         private void MenuItem_HelpCloud_Click(object sender, RoutedEventArgs e)
         {
-            BalloonsManager.Instance.ShowHelpCloudBalloon(this.mCloudTranViewModel);
+            BalloonsManager.Instance.ShowHelpCloudBalloon(this.mCloudTrayViewModel);
         }
 
         private void MenuItem_More_Click(object sender, RoutedEventArgs e)

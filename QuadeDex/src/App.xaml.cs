@@ -63,7 +63,7 @@ namespace QuadeDex
             bool createdNew = true;
             this.mMutex = new Mutex(true, "QuadeDex", out createdNew);
 
-            if (createdNew && CheckHockAppHelper.Instance.Start())
+            if (createdNew && CheckHockeyAppHelper.Instance.Start())
             {
                 //Establishing the Logger and setting its log level
                 InitLogger();
@@ -73,7 +73,7 @@ namespace QuadeDex
                 LanguageHelper.Instance.MergeLanguage(this.Resources);
                 LanguageHelper.Instance.MergeResource(this.Resources);
 
-                CloseApplicaion();               
+                CloseActivationApplication();               
 
                 ParseParams(e.Args);
 
@@ -99,21 +99,21 @@ namespace QuadeDex
 
             foreach (string s in args)
             {
-                string replaceStringAuth = "AuthorizationData:";
-                string replaceStringUser = "UserInfoData:";
+                string authPrefix = "AuthorizationData:";
+                string userPrefix = "UserInfoData:";
 
-                if (s.StartsWith(replaceStringAuth))
+                if (s.StartsWith(authPrefix))
                 {
                     UserPasswordHelper.Instance.SetPreLoginInfo(true);
-                    string s1 = s.Substring(replaceStringAuth.Length);
-                    s1 = AlnoRexCloud.Utilities.Utility.DecoderBase64String(s1);
-                    CloudDataManager.Instance.AuthorizationData = JSON.parse<AuthorizationData>(s1);
+                    string json = s.Substring(authPrefix.Length);
+                    json = AlnoRexCloud.Utilities.Utility.DecoderBase64String(json);
+                    CloudDataManager.Instance.AuthorizationData = JSON.parse<AuthorizationData>(json);
                 }
-                else if (s.StartsWith(replaceStringUser))
+                else if (s.StartsWith(userPrefix))
                 {
-                    string s1 = s.Substring(replaceStringUser.Length);
-                    s1 = AlnoRexCloud.Utilities.Utility.DecoderBase64String(s1);
-                    UserInfoData userInfoData = JSON.parse<UserInfoData>(s1);
+                    string json = s.Substring(userPrefix.Length);
+                    json = AlnoRexCloud.Utilities.Utility.DecoderBase64String(json);
+                    UserInfoData userInfoData = JSON.parse<UserInfoData>(json);
                     CloudDataManager.Instance.UserInfoDataWrapper = new UserInfoDataWrapper(userInfoData);
                 }
                 else if (s.Contains("MobiProOptions"))
@@ -141,9 +141,9 @@ namespace QuadeDex
             }
 
             //Log file is where we log to
-            var FilePath0 = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            FilePath0 = System.IO.Path.Combine(FilePath0, "AlnoRex");            
-            LogHelper.Instance.Open(System.IO.Path.Combine(FilePath0, "AlnoRex.log"));  
+            var logFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            logFolder = System.IO.Path.Combine(logFolder, "AlnoRex");            
+            LogHelper.Instance.Open(System.IO.Path.Combine(logFolder, "AlnoRex.log"));  
         }
 
         private void Application_Exit(object sender, ExitEventArgs e)
@@ -159,12 +159,12 @@ namespace QuadeDex
             }            
         }
 
-        public void CloseApplicaion()
+        public void CloseActivationApplication()
         {
             try
             {
-                Process[] p = Process.GetProcessesByName("LordaRex");
-                foreach (Process process in p)
+                Process[] processes = Process.GetProcessesByName("LordaRex");
+                foreach (Process process in processes)
                 {
                     try
                     {

@@ -20,11 +20,11 @@ namespace QuadeDex.About
         {            
             InitializeComponent();
             mTitle.Text = mCurrentVersion;
-            Attacth();
+            Attach();
             CheckUpdateButton_Click(null, null);
         }
 
-        private void Deattach()
+        private void Detach()
         {
             CheckUpdateHelper.Instance.UpdateVersionArrivedEvent -= new UpdateArrivedEventHandle(mCheckUpdateHelper_UpdateVersionArrivedEvent);
             CheckUpdateHelper.Instance.CheckUpdateStatusChangedEvent -= new EventHandler(Instance_CheckUpdateStatusChangedEvent);
@@ -33,7 +33,7 @@ namespace QuadeDex.About
             this.Closed -= new EventHandler(AboutWindow_Closed);
         }
 
-        private void Attacth()
+        private void Attach()
         {
             CheckUpdateHelper.Instance.UpdateVersionArrivedEvent += new UpdateArrivedEventHandle(mCheckUpdateHelper_UpdateVersionArrivedEvent);
             CheckUpdateHelper.Instance.CheckUpdateStatusChangedEvent += new EventHandler(Instance_CheckUpdateStatusChangedEvent);
@@ -65,9 +65,9 @@ namespace QuadeDex.About
             UpdateStatus();
         }
 
-        void mCheckUpdateHelper_UpdateVersionArrivedEvent(bool bArrivable)
+        void mCheckUpdateHelper_UpdateVersionArrivedEvent(bool bNewVersionAvailable)
         {
-            CheckUpdateHelper.Instance.CheckUpdateStatus = bArrivable ? CheckUpdateStatus.NewVersionAvaiable : CheckUpdateStatus.NoUpdate;            
+            CheckUpdateHelper.Instance.CheckUpdateStatus = bNewVersionAvailable ? CheckUpdateStatus.NewVersionAvaiable : CheckUpdateStatus.NoUpdate;            
         }
 
         private void UpdateStatus()
@@ -117,7 +117,7 @@ namespace QuadeDex.About
 
         private void AboutWindow_Closed(object sender, EventArgs e)
         {
-            Deattach();
+            Detach();
             StopUpdate();
         }
 

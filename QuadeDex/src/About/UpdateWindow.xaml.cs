@@ -28,17 +28,17 @@ namespace QuadeDex.About
         /// <summary>
         /// Initialize constructors.
         /// </summary>
-        /// <param name="checkUpateStatus"></param>
-        public UpdateWindow(CheckUpdateStatus checkUpateStatus)
+        /// <param name="checkUpdateStatus"></param>
+        public UpdateWindow(CheckUpdateStatus checkUpdateStatus)
         {
             // Required to initialize variables
             InitializeComponent();
 
-            Attacth();
-            CheckUpdateHelper.Instance.CheckUpdateStatus = checkUpateStatus;
+            Attach();
+            CheckUpdateHelper.Instance.CheckUpdateStatus = checkUpdateStatus;
         }
 
-        private void Deattach()
+        private void Detach()
         {
             CheckUpdateHelper.Instance.UpdateVersionArrivedEvent -= new UpdateArrivedEventHandle(mCheckUpdateHelper_UpdateVersionArrivedEvent);
             CheckUpdateHelper.Instance.CheckUpdateStatusChangedEvent -= new EventHandler(Instance_CheckUpdateStatusChangedEvent);
@@ -47,7 +47,7 @@ namespace QuadeDex.About
             this.Closed -= new EventHandler(UpdateWindow_Closed);
         }
 
-        private void Attacth()
+        private void Attach()
         {
             CheckUpdateHelper.Instance.UpdateVersionArrivedEvent += new UpdateArrivedEventHandle(mCheckUpdateHelper_UpdateVersionArrivedEvent);
             CheckUpdateHelper.Instance.CheckUpdateStatusChangedEvent += new EventHandler(Instance_CheckUpdateStatusChangedEvent);
@@ -96,13 +96,13 @@ namespace QuadeDex.About
 
         void UpdateWindow_Closed(object sender, EventArgs e)
         {
-            Deattach();
+            Detach();
             StopUpdate();
         }
 
-        void mCheckUpdateHelper_UpdateVersionArrivedEvent(bool bArrivable)
+        void mCheckUpdateHelper_UpdateVersionArrivedEvent(bool bNewVersionAvailable)
         {
-            CheckUpdateHelper.Instance.CheckUpdateStatus = bArrivable ? CheckUpdateStatus.NewVersionAvaiable : CheckUpdateStatus.NoUpdate;
+            CheckUpdateHelper.Instance.CheckUpdateStatus = bNewVersionAvailable ? CheckUpdateStatus.NewVersionAvaiable : CheckUpdateStatus.NoUpdate;
         }
 
         private void UpdateStatus()

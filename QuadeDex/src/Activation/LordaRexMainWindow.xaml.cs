@@ -26,8 +26,8 @@ namespace QuadeDex.Activation
             try
             {
                 System.IO.FileInfo file = new System.IO.FileInfo((Assembly.GetExecutingAssembly().Location));
-                string fullPathOfCrapyApp = System.IO.Path.Combine(file.Directory.FullName, "QuadeDex.exe");
-                FirewallHelper.AddFirewallRule(fullPathOfCrapyApp, "QuadeDex.exe");
+                string fullPathOfApp = System.IO.Path.Combine(file.Directory.FullName, "QuadeDex.exe");
+                FirewallHelper.AddFirewallRule(fullPathOfApp, "QuadeDex.exe");
             }
             catch { }
         }

@@ -36,9 +36,9 @@ namespace QuadeDex.CameraWifi
     public class GoProCameraWrapper
     {
         static string IPAddress = "10.5.5.9";
-        static string Ports = ":8080";
+        static string Port = ":8080";
 
-        static string Host = "http://" + IPAddress + Ports;
+        static string Host = "http://" + IPAddress + Port;
 
         static string ListMediaUrl = Host + "/gp/gpMediaList";
         static string DownloadUrl = Host + "/videos/DCIM/";
@@ -86,7 +86,7 @@ namespace QuadeDex.CameraWifi
 
                             if(0 == count)
                             {
-                                if ((long)total == fileEntry.Size || fileEntry.bGroup)
+                                if (total == fileEntry.Size || fileEntry.bGroup)
                                 {
                                     isFinish = true;
                                 }

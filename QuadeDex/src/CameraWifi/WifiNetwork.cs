@@ -7,7 +7,7 @@ namespace QuadeDex.CameraWifi
     {
         private string mName = string.Empty;
         private uint mRSSI;
-        private Dot11AuthAlgorithm mFlags;
+        private Dot11AuthAlgorithm mAuthAlgorithm;
         string mPassphrase = string.Empty;
 
         /// <summary>
@@ -17,7 +17,7 @@ namespace QuadeDex.CameraWifi
         {
             mName = GetStringForSSID(network.dot11Ssid);
             mRSSI = network.wlanSignalQuality;
-            mFlags = network.dot11DefaultAuthAlgorithm;
+            mAuthAlgorithm = network.dot11DefaultAuthAlgorithm;
         }
 
         /// <summary>
@@ -29,11 +29,11 @@ namespace QuadeDex.CameraWifi
         }
 
         /// <summary>
-        /// Flags property
+        /// AuthAlgorithm property
         /// </summary>
-        public Dot11AuthAlgorithm Flags
+        public Dot11AuthAlgorithm AuthAlgorithm
         {
-            get { return mFlags; }
+            get { return mAuthAlgorithm; }
         }
 
         /// <summary>

@@ -66,13 +66,13 @@ namespace QuadeDex.Command
         /// Defines the method that determines whether the command can
         /// execute in its current state.
         /// </summary>
-        /// <param name="paramter">Data used by the command. If the command does not
+        /// <param name="parameter">Data used by the command. If the command does not
         /// require data to be passed, this object can be set to null.</param>
         /// <returns>
         /// true if this command can be executed; otherwise, false.
         /// </returns>
         [System.Diagnostics.DebuggerStepThrough]
-        public Boolean CanExecute(Object paramter)
+        public Boolean CanExecute(Object parameter)
         {
             return mCanExecute == null || mCanExecute();
         }

@@ -8,9 +8,9 @@ namespace QuadeDex.Command
     {
         public override void Execute(object parameter)
         {
-            MobiCardExpanderView expender = (MobiCardExpanderView)parameter;
+            MobiCardExpanderView expander = (MobiCardExpanderView)parameter;
             
-            ConfigDataManager.Instance.DeactivateMobiCard(expender.MobiCardData);
+            ConfigDataManager.Instance.DeactivateMobiCard(expander.MobiCardData);
         }
 
         public override bool CanExecute(object parameter)

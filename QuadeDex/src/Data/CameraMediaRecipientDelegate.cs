@@ -58,7 +58,7 @@ namespace QuadeDex.Data
                     return filepath;
                 }
 
-                EventHandlerHelper.Instance.FireRecentFolderChenangedEvent(folderPath, mediaType);
+                EventHandlerHelper.Instance.FireRecentFolderChangedEvent(folderPath, mediaType);
 
                 string uniqueName = DBFolderManager.GetUniqueFileName(Path.Combine(folderPath, new FileInfo(cardDeliveredMedia).Name));
                 File.Move(cardDeliveredMedia, uniqueName);

@@ -173,7 +173,7 @@ namespace QuadeDex.Data
                     return filepath;
                 }
 
-                EventHandlerHelper.Instance.FireRecentFolderChenangedEvent(folderPath, mediaType);
+                EventHandlerHelper.Instance.FireRecentFolderChangedEvent(folderPath, mediaType);
 
                 string uniqueName = System.IO.Path.Combine(folderPath, fileInfo.Name);
                 uniqueName = DBFolderManager.GetUniqueFileName(uniqueName);

@@ -46,9 +46,9 @@ namespace QuadeDex.Data
             get { return mMobiCardStatus; }
             set
             {
-                MobiCardStatus status = mMobiCardStatus;
+                MobiCardStatus oldStatus = mMobiCardStatus;
                 mMobiCardStatus = value;
-                if (status != value && MobiCardStatusChanged != null)
+                if (oldStatus != value && MobiCardStatusChanged != null)
                 {
                     MobiCardStatusChanged(this, null);
                 }

@@ -201,22 +201,22 @@ namespace QuadeDex.Data
         {
             get
             {
-                return (mVideoMedia.AddDate == 1) ? true : false;
+                return (mVideoMedia.AddDate == (int)DateFolderSetting.YearMonthDay) ? true : false;
             }
             set
             {
-                mVideoMedia.AddDate = (value) ? 1 : 0;
+                mVideoMedia.AddDate = (value) ? (int)DateFolderSetting.YearMonthDay : (int)DateFolderSetting.NoFolder;
             }
         }
         public bool IsPhotoChecked
         {
             get
             {
-                return (mPhotoMedia.AddDate == 1) ? true : false;
+                return (mPhotoMedia.AddDate == (int)DateFolderSetting.YearMonthDay) ? true : false;
             }
             set
             {
-                mPhotoMedia.AddDate = (value) ? 1 : 0;
+                mPhotoMedia.AddDate = (value) ? (int)DateFolderSetting.YearMonthDay : (int)DateFolderSetting.NoFolder;
             }
         }
         public bool IsRAWChecked
@@ -225,7 +225,7 @@ namespace QuadeDex.Data
             {
                 if (mRAWMedia != null)
                 {
-                    return (mRAWMedia.AddDate == 1) ? true : false;
+                    return (mRAWMedia.AddDate == (int)DateFolderSetting.YearMonthDay) ? true : false;
                 }
                 else
                 {
@@ -236,7 +236,7 @@ namespace QuadeDex.Data
             {
                 if (mRAWMedia != null)
                 {
-                    mRAWMedia.AddDate = (value) ? 1 : 0;
+                    mRAWMedia.AddDate = (value) ? (int)DateFolderSetting.YearMonthDay : (int)DateFolderSetting.NoFolder;
                 }
             }
         }

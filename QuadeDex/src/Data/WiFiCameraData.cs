@@ -234,9 +234,9 @@ namespace QuadeDex.Data
             }
             set
             {
-                MobiCardStatus status = mMobiCardStatus;
+                MobiCardStatus oldStatus = mMobiCardStatus;
                 mMobiCardStatus = value;
-                if (status != MobiCardStatus)
+                if (oldStatus != MobiCardStatus)
                 {
                     RaiseMobiCardStatusChanged();
                 }

@@ -98,9 +98,9 @@ namespace QuadeDex.Upload
                     UploadImpl();
                 }
             }
-            catch (Exception ce1)
+            catch (Exception ex)
             {
-                LogHelper.Instance.LogError(ce1.ToString());
+                LogHelper.Instance.LogError(ex.ToString());
                 Pause();
             }
         }
@@ -203,10 +203,10 @@ namespace QuadeDex.Upload
                 UploadManager.Instance.DragDropUploadItems.Clear();
                 using (StreamReader sr = new StreamReader(savePath))
                 {
-                    string str = null;
-                    while ((str = sr.ReadLine()) != null)
+                    string filePath = null;
+                    while ((filePath = sr.ReadLine()) != null)
                     {
-                        UploadManager.Instance.DragDropUploadItems.Add(new DragDropUploadItem(str));
+                        UploadManager.Instance.DragDropUploadItems.Add(new DragDropUploadItem(filePath));
                     }
                 }
                 DBFolderManager.DeleteFile(savePath);

@@ -7,12 +7,12 @@ namespace QuadeDex.Utilities
     /// Crash reporting. HockeyApp, the outside crash-report service, can't be had, so the reports go to the
     /// program's own log: exceptions of background tasks that nobody observed are written there.
     /// </summary>
-    public sealed class CheckHockAppHelper
+    public sealed class CheckHockeyAppHelper
     {
-        private static readonly CheckHockAppHelper mInstance = new CheckHockAppHelper();
+        private static readonly CheckHockeyAppHelper mInstance = new CheckHockeyAppHelper();
         private bool mStarted;
 
-        public static CheckHockAppHelper Instance
+        public static CheckHockeyAppHelper Instance
         {
             get { return mInstance; }
         }

@@ -27,7 +27,7 @@ namespace QuadeDex.Utilities
         Failed
     }
 
-    public delegate void UpdateArrivedEventHandle(bool bArrivable);
+    public delegate void UpdateArrivedEventHandle(bool bNewVersionAvailable);
     public delegate void DownloadProgressEventHandle(int progress);
     public delegate void DownloadCompleteEventHandle(DownloadResult result);
 
@@ -91,7 +91,7 @@ namespace QuadeDex.Utilities
             {
                 return;
             }
-            bool bArrivable = false;
+            bool bNewVersionAvailable = false;
             try
             {
                 if (e.Error != null)
@@ -99,22 +99,22 @@ namespace QuadeDex.Utilities
                     throw e.Error;
                 }
                 BuildData build = (BuildData)new XmlSerializer(typeof(BuildData)).Deserialize(new StringReader(e.Result));
-                bArrivable = new Version(build.Version) > Assembly.GetExecutingAssembly().GetName().Version;
-                mBuildData = bArrivable ? build : null;
+                bNewVersionAvailable = new Version(build.Version) > Assembly.GetExecutingAssembly().GetName().Version;
+                mBuildData = bNewVersionAvailable ? build : null;
             }
             catch (Exception ex)
             {
                 Logger.LogHelper.Instance.LogError("Check update failed: " + ex.Message);
             }
-            OnVersionArrived(bArrivable);
+            OnVersionArrived(bNewVersionAvailable);
         }
 
-        private void OnVersionArrived(bool bArrivable)
+        private void OnVersionArrived(bool bNewVersionAvailable)
         {
-            CheckUpdateStatus = bArrivable ? CheckUpdateStatus.NewVersionAvaiable : CheckUpdateStatus.NoUpdate;
+            CheckUpdateStatus = bNewVersionAvailable ? CheckUpdateStatus.NewVersionAvaiable : CheckUpdateStatus.NoUpdate;
             if (UpdateVersionArrivedEvent != null)
             {
-                UpdateVersionArrivedEvent(bArrivable);
+                UpdateVersionArrivedEvent(bNewVersionAvailable);
             }
         }
 

@@ -14,7 +14,7 @@ namespace QuadeDex.Utilities
 
         public event Action<string, MediaType> RecentFolderChangedEvent;
 
-        public void FireRecentFolderChenangedEvent(string folderPath, MediaType mediaType)
+        public void FireRecentFolderChangedEvent(string folderPath, MediaType mediaType)
         {
             Action<string, MediaType> handler = RecentFolderChangedEvent;
             if (handler != null)

@@ -67,14 +67,14 @@ namespace QuadeDex.Utilities
         /// <summary>
         /// Return the string contained delimeter
         /// </summary>
-        public static string GetMACAddressDelimetedByString(string mMACAddress, string delimeter)
+        public static string GetMACAddressDelimetedByString(string macAddress, string delimeter)
         {
-            return string.Empty + mMACAddress.Substring(0, 2) + delimeter +
-            mMACAddress.Substring(2, 2) + delimeter +
-            mMACAddress.Substring(4, 2) + delimeter +
-            mMACAddress.Substring(6, 2) + delimeter +
-            mMACAddress.Substring(8, 2) + delimeter +
-            mMACAddress.Substring(10, 2);
+            return string.Empty + macAddress.Substring(0, 2) + delimeter +
+            macAddress.Substring(2, 2) + delimeter +
+            macAddress.Substring(4, 2) + delimeter +
+            macAddress.Substring(6, 2) + delimeter +
+            macAddress.Substring(8, 2) + delimeter +
+            macAddress.Substring(10, 2);
         }
 
         /// <summary>
@@ -211,13 +211,13 @@ namespace QuadeDex.Utilities
 
         public static Boolean IsRAWPath(String path)
         {
-            Boolean isPhoto = false;
+            Boolean isRaw = false;
             try
             {
                 FileInfo fi = new FileInfo(path);
                 if (fi.Name.StartsWith("."))
                 {
-                    return isPhoto;
+                    return isRaw;
                 }
 
                 path = path.ToLower();
@@ -236,11 +236,11 @@ namespace QuadeDex.Utilities
                     path.EndsWith(".x3f") || path.EndsWith(".mpo") || path.EndsWith(".pdf") ||
                     path.EndsWith(".x3f"))
                 {
-                    isPhoto = true;
+                    isRaw = true;
                 }
             }
             catch { }
-            return isPhoto;
+            return isRaw;
         }
 
         #region File operation helper
@@ -465,9 +465,9 @@ namespace QuadeDex.Utilities
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            Boolean isMobuConnectMode = (Boolean)value;
+            Boolean isMobiConnectMode = (Boolean)value;
             string iconName = string.Empty;
-            if (isMobuConnectMode)
+            if (isMobiConnectMode)
             {
                 iconName = "/Assets/OptionItemIcon2.png";
             }
@@ -529,19 +529,19 @@ namespace QuadeDex.Utilities
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            int commandPassed = System.Convert.ToInt32(value);
+            int signalQuality = System.Convert.ToInt32(value);
 
             string imageName = "";
 
-            if (commandPassed > 70)
+            if (signalQuality > 70)
             {
                 imageName = "pack://application:,,,/Assets/HighIntensity.png";
             }
-            else if (commandPassed > 40)
+            else if (signalQuality > 40)
             {
                 imageName = "pack://application:,,,/Assets/NormalIntensity.png";
             }
-            else if (commandPassed > 10)
+            else if (signalQuality > 10)
             {
                 imageName = "pack://application:,,,/Assets/LowIntensity.png";
             }

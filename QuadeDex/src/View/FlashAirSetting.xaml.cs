@@ -25,10 +25,10 @@ namespace QuadeDex.View
             InitializeComponent();
 
             DataContext = mFlashAirViewModel;
-            mFlashAirViewModel.SelectedNetworkChanged += new EventHandler(mWifiCameraViewModel_SelectedNetworkChanged);
+            mFlashAirViewModel.SelectedNetworkChanged += new EventHandler(mFlashAirViewModel_SelectedNetworkChanged);
         }
 
-        void mWifiCameraViewModel_SelectedNetworkChanged(object sender, EventArgs e)
+        void mFlashAirViewModel_SelectedNetworkChanged(object sender, EventArgs e)
         {
             mPassword.Text = string.Empty;
         }

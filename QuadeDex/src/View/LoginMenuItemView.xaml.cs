@@ -42,7 +42,7 @@ namespace QuadeDex.View
 
      #region Delegates
 
-        private void mCloudTranViewModel_PasswordChangedEvent(object sender, EventArgs e)
+        private void mCloudTrayViewModel_PasswordChangedEvent(object sender, EventArgs e)
         {
             if (mPassword.Password != mCloudTrayViewModel.CurrentUserPassword)
             {
@@ -74,7 +74,7 @@ namespace QuadeDex.View
             mCloudTrayViewModel = viewModel;
             DataContext = mCloudTrayViewModel;
 
-            mCloudTrayViewModel.PasswordChangedEvent += new EventHandler(mCloudTranViewModel_PasswordChangedEvent);
+            mCloudTrayViewModel.PasswordChangedEvent += new EventHandler(mCloudTrayViewModel_PasswordChangedEvent);
             
             mCloudTrayViewModel.CloudAccountStatus = CloudAccountStatus.CONNECTION_NOT_SET;
             mLoginCommand = new LoginCommand();
@@ -324,8 +324,8 @@ namespace QuadeDex.View
         /// <param name="e">RoutedEventArgs</param>
         private void Resume_Click(object sender, RoutedEventArgs e)
         {
-            Thread pausethread = new Thread(ResumeAync);
-            pausethread.Start();
+            Thread resumeThread = new Thread(ResumeAsync);
+            resumeThread.Start();
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace QuadeDex.View
         /// <summary>
         /// Thread delegate.
         /// </summary>
-        private void ResumeAync()
+        private void ResumeAsync()
         {
             mCloudTrayViewModel.Resume();
         }

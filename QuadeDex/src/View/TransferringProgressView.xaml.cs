@@ -8,7 +8,7 @@ namespace QuadeDex.View
     public partial class TransferringProgressView : UserControl
     {
         public static readonly DependencyProperty ProgressProperty = DependencyProperty.Register("Progress", typeof(int), typeof(TransferringProgressView), new PropertyMetadata(0, OnProgressChanged));
-        private Storyboard mTranferringStoryboard;
+        private Storyboard mTransferringStoryboard;
         private Boolean bStopAnimation;
         
         public int Progress
@@ -20,8 +20,8 @@ namespace QuadeDex.View
         public TransferringProgressView()
         {
             InitializeComponent();
-            mTranferringStoryboard = FindResource("TransferringStoryboard") as Storyboard;
-            mTranferringStoryboard.Begin();
+            mTransferringStoryboard = FindResource("TransferringStoryboard") as Storyboard;
+            mTransferringStoryboard.Begin();
             Progress = 0;
             completeImage.Visibility = Visibility.Collapsed;
         }

@@ -26,7 +26,7 @@ namespace QuadeDex.View
         private string mDefaultRAWFolder = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
             "AlnoRex " + StringResource.GetString("RAW"));
-        private string mDefaultVideoFolder = (string)DBFolderManager.GetDefaultVideoFolder();
+        private string mDefaultVideoFolder = DBFolderManager.GetDefaultVideoFolder();
         private WifiCameraViewModel mWifiCameraViewModel = new WifiCameraViewModel();
         
 
@@ -80,25 +80,25 @@ namespace QuadeDex.View
                 newCamera.GoProType = (int)GoProCameraType.Hero_Internal;
             }           
 
-            ConfigData.Media photoMeida = new ConfigData.Media
+            ConfigData.Media photoMedia = new ConfigData.Media
                 {
                     Type = ((int)settings_cAlnoRexMediaTypes.PHOTO).ToString(),
                     Folder = mDefaultPhotoFolder
                 };
-            ConfigData.Media videoMeida = new ConfigData.Media
+            ConfigData.Media videoMedia = new ConfigData.Media
             {
                 Type = ((int)settings_cAlnoRexMediaTypes.VIDEO).ToString(),
                 Folder = mDefaultVideoFolder
             };
-            ConfigData.Media rawMeida = new ConfigData.Media
+            ConfigData.Media rawMedia = new ConfigData.Media
             {
                 Type = ((int)settings_cAlnoRexMediaTypes.RAW).ToString(),
                 Folder = mDefaultRAWFolder
             };
 
-            newCamera.MediaTypes.Add(photoMeida);
-            newCamera.MediaTypes.Add(videoMeida);
-            newCamera.MediaTypes.Add(rawMeida);
+            newCamera.MediaTypes.Add(photoMedia);
+            newCamera.MediaTypes.Add(videoMedia);
+            newCamera.MediaTypes.Add(rawMedia);
 
             WiFiCameraData newWifiCamera = new WiFiCameraData(newCamera);          
             newWifiCamera.KeyInfo = mPassword.Text;

@@ -54,7 +54,7 @@ namespace QuadeDex.ViewModel
 
         public bool IsWifiProtected
         {
-            get { return mSelectedNetworkItem != null && mSelectedNetworkItem.Flags != Dot11AuthAlgorithm.IEEE80211_Open; }
+            get { return mSelectedNetworkItem != null && mSelectedNetworkItem.AuthAlgorithm != Dot11AuthAlgorithm.IEEE80211_Open; }
         }
 
         // Asks the adapter to scan; the networks are listed once the scan has had time to finish.

@@ -145,9 +145,9 @@ namespace QuadeDex.LordaRex.ViewModel
             {
                 string[] macArray = mac.Split(new char[] { '-' });
 
-                string macSimple = string.Format("AlnoRex Card {0}{1}{2}", macArray[3].ToLower(), macArray[4].ToLower(), macArray[5].ToLower());
+                string ssidName = string.Format("AlnoRex Card {0}{1}{2}", macArray[3].ToLower(), macArray[4].ToLower(), macArray[5].ToLower());
 
-                SettingDataManager.Instance.SetConfigInfo(macSimple, ActivationCode, mac.ToLower(), data.Entropy);
+                SettingDataManager.Instance.SetConfigInfo(ssidName, ActivationCode, mac.ToLower(), data.Entropy);
 
                 isNext = true;
             }
